@@ -1,0 +1,24 @@
+namespace tallatro_service.Helpers;
+
+public static class DeviceConfigParameters
+{
+    /// <summary>
+    /// "Ip" takes precedence over "IpAddress". Blank values are skipped and the result is trimmed.
+    /// On failure, ip is "" and the method returns false.
+    /// </summary>
+    public static bool TryGetNetworkIp(IReadOnlyDictionary<string, string> parameters, out string ip)
+    {
+        if (parameters.TryGetValue("Ip", out var a) && !string.IsNullOrWhiteSpace(a))
+        {
+            ip = a.Trim();
+            return true;
+        }
+        if (parameters.TryGetValue("IpAddress", out var b) && !string.IsNullOrWhiteSpace(b))
+        {
+            ip = b.Trim();
+            return true;
+        }
+        ip = "";
+        return false;
+    }
+}
