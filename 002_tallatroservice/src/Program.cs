@@ -1,0 +1,8 @@
+namespace tallatro_service;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+    }
+}
