@@ -20,7 +20,7 @@ namespace tallatro;
 /// for it, and opens the main window. Exceptions from three sources go to the log. XAML type
 /// lookups are delegated to one shared provider.
 /// </summary>
-public class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+public partial class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
 {
     public static App? CurrentApp => Current as App;
 
@@ -257,6 +257,8 @@ public class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
         AppLogger.WriteMessage("OnLaunched: window activated");
     }
 
+    // The XAML compiler generates these members; only its compile-only stand-in (stubs/winui) does not.
+#if XAML_COMPILE_CHECK
     private tallatro_XamlTypeInfo.XamlMetaDataProvider? __appProvider = null;
 
     /// <summary>
@@ -338,4 +340,5 @@ public class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
     {
         return _AppProvider.GetXmlnsDefinitions();
     }
+#endif
 }
