@@ -1,0 +1,19 @@
+# Registers tallatro-service as a Windows service from a published folder and starts it.
+# Started elevated by the app (TallaTroWindowsServiceManager.TryElevatedInstall).
+param([Parameter(Mandatory = $true)][string]$ServiceDirectory)
+$ErrorActionPreference = 'Stop'
+
+# Must match TallaTroWindowsServiceManager.WindowsServiceName.
+$name = 'tallatro-service'
+$exe = Join-Path $ServiceDirectory 'tallatro-service.exe'
+if (-not (Test-Path $exe)) { throw "tallatro-service.exe fehlt in $ServiceDirectory" }
+
+if (Get-Service -Name $name -ErrorAction SilentlyContinue) {
+    # Reinstall from another folder: stop it and point it at the new executable.
+    Stop-Service -Name $name -Force -ErrorAction SilentlyContinue
+    & sc.exe config $name binPath= "`"$exe`"" start= auto | Out-Null
+} else {
+    New-Service -Name $name -BinaryPathName "`"$exe`"" -DisplayName 'tallatro-service' `
+        -Description 'tallatro: Kartenleser und m1member' -StartupType Automatic | Out-Null
+}
+Start-Service -Name $name
