@@ -66,46 +66,51 @@ public sealed class NamedPipeSingleInstance : IDisposable
         }
     }
 
-    private NamedPipeServerStream CreateServer() => new(_pipeName, PipeDirection.In, 1,
-        PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+    private NamedPipeServerStream CreateServer() => new(_pipeName, PipeDirection.In,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task ListenAsync(NamedPipeServerStream server)
     {
         var token = _cts.Token;
-        while (!token.IsCancellationRequested)
+        while (true)
         {
+            NamedPipeServerStream next;
+            try
+            {
+                await server.WaitForConnectionAsync(token);
+                // The next server exists before this one closes, so a start right after this one
+                // still finds a listener.
+                next = CreateServer();
+            }
+            catch (Exception ex)
+            {
+                server.Dispose();
+                if (ex is not OperationCanceledException)
+                    AppLogger.Write(ex);
+                return;
+            }
+
             try
             {
                 using (server)
+                using (var reader = new StreamReader(server))
                 {
-                    await server.WaitForConnectionAsync(token);
-                    using var reader = new StreamReader(server);
                     var command = (await reader.ReadLineAsync(token))?.Trim();
                     if (!string.IsNullOrEmpty(command))
                         CommandReceived?.Invoke(this, command);
                 }
             }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A broken client connection must not end listening for the next one.
                 AppLogger.Write(ex);
             }
-
-            if (token.IsCancellationRequested)
-                return;
-            try
+            catch (OperationCanceledException)
             {
-                server = CreateServer();
-            }
-            catch (Exception ex)
-            {
-                AppLogger.Write(ex);
+                next.Dispose();
                 return;
             }
+            server = next;
         }
     }
 
