@@ -249,6 +249,30 @@ public sealed class OfflineQueue : IDisposable
         }
     }
 
+    /// <summary>
+    /// Rows given up (Attempts -1 after a stop) or exhausted (5 attempts), which DequeueAsync no
+    /// longer returns.
+    /// </summary>
+    public async Task<int> GetFailedCountAsync(CancellationToken cancellationToken = default)
+    {
+        await _dbLock.WaitAsync(cancellationToken);
+        try
+        {
+            await using var connection = new SqliteConnection($"Data Source={_dbPath}");
+            await connection.OpenAsync(cancellationToken);
+
+            var cmd = connection.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE Attempts = @givenUp OR Attempts >= @maxAttempts";
+            cmd.Parameters.AddWithValue("@givenUp", -1);
+            cmd.Parameters.AddWithValue("@maxAttempts", 5);
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
+        }
+        finally
+        {
+            _dbLock.Release();
+        }
+    }
+
     public void Dispose()
     {
         // Only the semaphore is held. Every connection is opened and closed inside its own call.
