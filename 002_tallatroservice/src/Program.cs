@@ -23,8 +23,10 @@ public static class Program
 
         var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(options => options.ServiceName = "tallatro-service");
-        builder.Logging.AddFile(Path.Combine(logDir, "tallatro-service-{Date}.log"),
-            Enum.TryParse<LogLevel>(logging.Level, true, out var level) ? level : LogLevel.Information,
+        var level = Enum.TryParse<LogLevel>(logging.Level, true, out var parsed) ? parsed : LogLevel.Information;
+        // The host filters at Information by default, before any provider sees a message.
+        builder.Logging.SetMinimumLevel(level);
+        builder.Logging.AddFile(Path.Combine(logDir, "tallatro-service-{Date}.log"), level,
             fileSizeLimitBytes: logging.MaxFileSizeBytes, retainedFileCountLimit: logging.RetainedFileCountLimit);
 
         var services = builder.Services;

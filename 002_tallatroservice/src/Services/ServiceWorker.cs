@@ -5,7 +5,9 @@ namespace tallatro_service.Services;
 
 /// <summary>
 /// Starts the service's parts in the order they depend on each other: the events pipe before the
-/// devices (whose first events go out on it), the RPC pipe last, once there is state to report.
+/// devices (whose first events go out on it), the RPC pipe before the devices too, so the app can
+/// connect while a slow reader starts, and the heartbeat last, so its first report sees the
+/// providers.
 /// </summary>
 public sealed class ServiceWorker : IHostedService
 {
@@ -31,9 +33,9 @@ public sealed class ServiceWorker : IHostedService
     {
         _logger.LogInformation("[ServiceWorker] Starting with data folder {BaseDir}", ServicePaths.BaseDir);
         _events.Start();
+        _rpc.Start();
         foreach (var device in _config.Current.Devices) await _devices.RestartAsync(device);
         _heartbeat.Start();
-        _rpc.Start();
     }
 
     /// <summary>

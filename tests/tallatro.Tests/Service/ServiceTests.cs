@@ -101,6 +101,17 @@ public sealed class ServiceTests
         Assert.StartsWith("JSON-RPC Error: -32602", missing.Message);
     }
 
+    [Fact]
+    public async Task AClientThatSendsNothingDoesNotHoldUpOthers()
+    {
+        await using var service = await ServiceHost.StartAsync();
+        using var silent = new System.IO.Pipes.NamedPipeClientStream(".", JsonRpcPipeServer.PipeName, System.IO.Pipes.PipeDirection.InOut);
+        await silent.ConnectAsync(5000);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var status = await new NamedPipesClient().CallAsync<JsonElement>("getStatus", null, timeout.Token);
+        Assert.True(status.GetProperty("running").GetBoolean());
+    }
+
     [Theory]
     [InlineData("MsbFirst", "04A1B2C3")]
     [InlineData("WordSwap16", "B2C304A1")]
