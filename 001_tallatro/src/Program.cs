@@ -10,7 +10,7 @@ namespace tallatro;
 /// Entry point (DISABLE_XAML_GENERATED_MAIN): the single-instance check runs before the XAML app
 /// starts, so a second start only brings the running window forward.
 /// </summary>
-public static class Program
+internal static class Program
 {
     /// <summary>Set for the first instance; App starts listening on it in OnLaunched.</summary>
     public static NamedPipeSingleInstance? SingleInstance { get; private set; }
