@@ -55,7 +55,10 @@ public class AppLogicTests
         using (var first = new NamedPipeSingleInstance(profile))
         {
             Assert.True(first.IsFirstInstance);
-            first.StartListeningAsync().Wait();
+            // Synchronous test: the mutex belongs to the thread that took it, as in Program.Main.
+#pragma warning disable xUnit1031
+            first.StartListeningAsync().Wait(TimeSpan.FromSeconds(10));
+#pragma warning restore xUnit1031
             first.CommandReceived += (_, cmd) => received.Enqueue(cmd);
 
             using (var second = new NamedPipeSingleInstance(profile))
@@ -110,7 +113,7 @@ public class AppLogicTests
     }
 
     [Fact]
-    public void Event_listener_filters_by_eventType_reports_a_lost_connection_and_reconnects()
+    public async Task Event_listener_filters_by_eventType_reports_a_lost_connection_and_reconnects()
     {
         var pipe = PipePeer.UniqueName("tallatro-test-events");
         var messages = new ConcurrentQueue<ServiceEventMessage>();
@@ -120,25 +123,25 @@ public class AppLogicTests
         listener.Start();
 
         var first = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-1\"}";
-        ServeEvents(pipe, "{\"eventType\":\"card.uid\"}", "kein json", "[1]", first);
+        await ServeEventsAsync(pipe, "{\"eventType\":\"card.uid\"}", "kein json", "[1]", first);
         PipePeer.WaitUntil(() => Volatile.Read(ref disconnects) == 1, "the lost connection");
         Assert.Equal(new[] { first }, messages.Select(m => m.RawJson));
         Assert.Equal("read.changed", messages.Single().EventType);
 
         var second = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-2\"}";
-        ServeEvents(pipe, second);
+        await ServeEventsAsync(pipe, second);
         PipePeer.WaitUntil(() => messages.Count == 2, "the event after reconnecting");
         Assert.Equal(second, messages.Last().RawJson);
     }
 
     // One listener connection: write the lines, then close as a stopping service does.
-    private static void ServeEvents(string pipe, params string[] lines)
+    private static async Task ServeEventsAsync(string pipe, params string[] lines)
     {
         using var server = new NamedPipeServerStream(pipe, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        Assert.True(server.WaitForConnectionAsync().Wait(TimeSpan.FromSeconds(10)), "listener connected");
+        await server.WaitForConnectionAsync().WaitAsync(TimeSpan.FromSeconds(10));
         using var writer = new StreamWriter(server);
-        foreach (var line in lines) writer.WriteLine(line);
-        writer.Flush();
+        foreach (var line in lines) await writer.WriteLineAsync(line);
+        await writer.FlushAsync();
     }
 
     [Fact]
