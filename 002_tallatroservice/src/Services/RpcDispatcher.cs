@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using tallatro_service.Models;
+using tallatro_service.Providers;
 
 namespace tallatro_service.Services;
 
@@ -87,6 +88,12 @@ public sealed class RpcDispatcher
             case "getQueueStats":
                 var failed = await _queue.GetFailedCountAsync(ct);
                 return new { size = await _queue.GetQueueSizeAsync(ct) - failed, failed };
+            case "testFeigConnection":
+                var (success, message) = await FeigCdiProvider.TestConnectionAsync(Optional<string>(p, "connectionType"),
+                    Optional<string>(p, "ipAddress"), Optional<string>(p, "port"), Optional<string>(p, "readerType"), ct);
+                return new { success, message };
+            case "discoverFeigUsbReaders":
+                return await FeigCdiProvider.DiscoverUsbReadersAsync(ct);
             default:
                 throw new JsonRpcException(-32601, $"Unbekannte Methode „{method}“.");
         }

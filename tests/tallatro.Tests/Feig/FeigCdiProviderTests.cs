@@ -120,7 +120,7 @@ public sealed class FeigCdiProviderTests : IDisposable
         throw new TimeoutException("no matching device event");
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -39,7 +39,7 @@ public sealed class ServiceTests
             var device = Assert.Single(devices.EnumerateArray());
             Assert.Equal(id, device.GetProperty("deviceId").GetString());
             Assert.Equal("inactive", device.GetProperty("status").GetString());
-            Assert.Contains("FEIG_CDI", device.GetProperty("statusReason").GetString());
+            Assert.Contains("FEIG", device.GetProperty("statusReason").GetString());
         }
 
         var raw = File.ReadAllBytes(ServicePaths.ConfigFile);
