@@ -151,6 +151,9 @@ public sealed class HeartbeatService : IDisposable
             _connectionErrorCount = 0;
             _lastConnectionErrorTime = null;
             _isRetryingConnection = false;
+            // Without credentials the workstation is uncoupled, so an earlier heartbeat no longer
+            // makes it count as online.
+            if (!hasClientCredentials) _lastHeartbeatSent = null;
             if (_timer != null)
             {
                 // Firing at once after a reload checks the new settings right away instead of
