@@ -229,6 +229,29 @@ public sealed class OfflineQueue : IDisposable
         }
     }
 
+    /// <summary>
+    /// Whether the row has been given up: stopped (-1) or out of attempts (5 or more), so that
+    /// DequeueAsync no longer returns it.
+    /// </summary>
+    public async Task<bool> IsGivenUpAsync(Guid eventId, CancellationToken cancellationToken = default)
+    {
+        await _dbLock.WaitAsync(cancellationToken);
+        try
+        {
+            await using var connection = new SqliteConnection($"Data Source={_dbPath}");
+            await connection.OpenAsync(cancellationToken);
+
+            var cmd = connection.CreateCommand();
+            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE EventId = @eventId AND (Attempts < 0 OR Attempts >= 5)";
+            cmd.Parameters.AddWithValue("@eventId", eventId.ToString());
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken)) > 0;
+        }
+        finally
+        {
+            _dbLock.Release();
+        }
+    }
+
     public async Task<int> GetQueueSizeAsync(CancellationToken cancellationToken = default)
     {
         await _dbLock.WaitAsync(cancellationToken);
