@@ -272,29 +272,6 @@ public sealed class OfflineQueue : IDisposable
         }
     }
 
-    /// <summary>
-    /// Counts given-up rows: stopped (-1) or out of attempts (5 or more), the ones DequeueAsync no
-    /// longer returns. With an eventId it tells whether that one row has been given up.
-    /// </summary>
-    public async Task<int> CountGivenUpAsync(Guid? eventId = null, CancellationToken cancellationToken = default)
-    {
-        await _dbLock.WaitAsync(cancellationToken);
-        try
-        {
-            await using var connection = new SqliteConnection($"Data Source={_dbPath}");
-            await connection.OpenAsync(cancellationToken);
-
-            var cmd = connection.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE (Attempts < 0 OR Attempts >= 5) AND (@eventId IS NULL OR EventId = @eventId)";
-            cmd.Parameters.AddWithValue("@eventId", eventId?.ToString() ?? (object)DBNull.Value);
-            return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
-        }
-        finally
-        {
-            _dbLock.Release();
-        }
-    }
-
     public void Dispose()
     {
         // Only the semaphore is held. Every connection is opened and closed inside its own call.
