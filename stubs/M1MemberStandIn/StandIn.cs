@@ -7,6 +7,8 @@ namespace M1MemberStandIn;
 
 public static class StandIn
 {
+    public static void Main(string[] args) => Build(args).Run();
+
     /// <summary>
     /// Arguments: --port N (default 5080), --codes CODE1,CODE2 (registration codes it accepts),
     /// --uids UID1,UID2 (cards it lets in), --store FILE (issued credentials survive a restart).
