@@ -38,9 +38,11 @@ public static class Program
         services.AddSingleton<DeviceManager>();
         services.AddSingleton(sp => new HeartbeatService(config.Current, sp.GetRequiredService<DeviceManager>().Providers,
             sp.GetRequiredService<ILogger<HeartbeatService>>()));
+        services.AddSingleton(sp => new EventPublisher(config.Current, sp.GetRequiredService<ILogger<EventPublisher>>()));
         services.AddSingleton<RpcDispatcher>();
         services.AddSingleton<JsonRpcPipeServer>();
         services.AddHostedService<ServiceWorker>();
+        services.AddHostedService<ReadTransfer>();
         return builder.Build();
     }
 }

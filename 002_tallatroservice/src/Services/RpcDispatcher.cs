@@ -18,10 +18,11 @@ public sealed class RpcDispatcher
     private readonly OfflineQueue _queue;
     private readonly EventBroadcaster _events;
     private readonly HeartbeatService _heartbeat;
+    private readonly EventPublisher _publisher;
     private readonly Stopwatch _uptime = Stopwatch.StartNew();
 
     public RpcDispatcher(ConfigStore config, DeviceManager devices, ReadHistory history, OfflineQueue queue,
-        EventBroadcaster events, HeartbeatService heartbeat)
+        EventBroadcaster events, HeartbeatService heartbeat, EventPublisher publisher)
     {
         _config = config;
         _devices = devices;
@@ -29,6 +30,7 @@ public sealed class RpcDispatcher
         _queue = queue;
         _events = events;
         _heartbeat = heartbeat;
+        _publisher = publisher;
     }
 
     public async Task<object?> DispatchAsync(string method, JsonElement p, CancellationToken ct)
@@ -87,6 +89,16 @@ public sealed class RpcDispatcher
             case "getQueueStats":
                 var failed = await _queue.GetFailedCountAsync(ct);
                 return new { size = await _queue.GetQueueSizeAsync(ct) - failed, failed };
+            case "registerM1Member":
+                await RegisterM1MemberAsync(Required<string>(p, "registrationCode").Trim(), ct);
+                return true;
+            case "disconnectM1Member":
+                ApplyConfig(c =>
+                {
+                    c.M1Member.ClientId = "";
+                    c.M1Member.ClientSecret = "";
+                });
+                return true;
             default:
                 throw new JsonRpcException(-32601, $"Unbekannte Methode „{method}“.");
         }
@@ -99,6 +111,7 @@ public sealed class RpcDispatcher
     {
         var updated = _config.Update(change);
         _heartbeat.ReloadConfig(updated);
+        _publisher.ReloadConfig(updated);
         return updated;
     }
 
@@ -119,6 +132,33 @@ public sealed class RpcDispatcher
         dc.Remove("password");
         dc["passwordSet"] = !string.IsNullOrEmpty(config.DirectConnect.Password);
         return view;
+    }
+
+    /// <summary>
+    /// Returns only after a heartbeat with the new credentials, because the app reads
+    /// connectionOnline right afterwards to tell whether m1member confirmed the coupling.
+    /// </summary>
+    private async Task RegisterM1MemberAsync(string registrationCode, CancellationToken ct)
+    {
+        (string ClientId, string ClientSecret)? credentials;
+        try
+        {
+            credentials = await M1MemberRegistration.ExchangeAsync(_config.Current.M1Member.BaseUrl, registrationCode, ct);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            throw new JsonRpcException(-32000, $"m1member ist nicht erreichbar: {ex.Message}");
+        }
+        if (credentials is not { } issued)
+        {
+            throw new JsonRpcException(-32602, "m1member hat den Registrierungscode nicht angenommen. Bitte den Code prüfen.");
+        }
+        ApplyConfig(c =>
+        {
+            c.M1Member.ClientId = issued.ClientId;
+            c.M1Member.ClientSecret = issued.ClientSecret;
+        });
+        await _heartbeat.SendHeartbeatNowAsync();
     }
 
     private async Task<DeviceConfig> AddDeviceAsync(DeviceConfig device)

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using tallatro_service.Interfaces;
 using tallatro_service.Models;
 
@@ -24,6 +25,12 @@ public sealed class TestProvider : IDeviceProvider, IObservable<DeviceEvent>
     public Task StartAsync(CancellationToken cancellationToken = default) { IsConnected = true; return Task.CompletedTask; }
     public Task StopAsync(CancellationToken cancellationToken = default) { IsConnected = false; return Task.CompletedTask; }
     public Task<bool> ControlLedBuzzerAsync(bool ledOn, bool buzzerOn, int durationMs = 100, CancellationToken cancellationToken = default, string? ledColor = null) => Task.FromResult(true);
+    public ConcurrentQueue<string> Commands { get; } = new();
+    public Task<bool> ExecuteDeviceCommandAsync(string commandType, int durationMs = 1500, CancellationToken cancellationToken = default, string? ledColor = null)
+    {
+        Commands.Enqueue($"{commandType}:{durationMs}");
+        return Task.FromResult(true);
+    }
     public Task<string> ReadUidAsync(CancellationToken cancellationToken = default) => Task.FromResult("");
     public void Dispose() { }
 
