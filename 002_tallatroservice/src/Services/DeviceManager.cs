@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using tallatro_service.Interfaces;
 using tallatro_service.Models;
+using tallatro_service.Providers;
 
 namespace tallatro_service.Services;
 
@@ -41,7 +42,8 @@ public sealed class DeviceManager : IDisposable
     {
         switch (device.Type)
         {
-            // case "PCSC": return new PcscProvider(...);
+            case "PCSC":
+                return new PcscDeviceProvider(_logger);
             // case "FEIG_CDI": return new FeigProvider(...);
             // case "GANTNER_DIRECT_CONNECT": return new GantnerProvider(...);
             default:

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using tallatro_service.Models;
+using tallatro_service.Providers;
 
 namespace tallatro_service.Services;
 
@@ -87,6 +88,16 @@ public sealed class RpcDispatcher
             case "getQueueStats":
                 var failed = await _queue.GetFailedCountAsync(ct);
                 return new { size = await _queue.GetQueueSizeAsync(ct) - failed, failed };
+            case "discoverPcscReaders":
+                try
+                {
+                    return PcscDeviceProvider.DiscoverReaders();
+                }
+                catch (InvalidOperationException ex)
+                {
+                    // A PC/SC failure is the machine's state, not a fault of the service.
+                    throw new JsonRpcException(-32000, ex.Message);
+                }
             default:
                 throw new JsonRpcException(-32601, $"Unbekannte Methode „{method}“.");
         }

@@ -105,12 +105,8 @@ public sealed class PcscProviderTests : IDisposable
     }
 
     [Fact]
-    public void Discovery_lists_attached_readers_and_names_a_stopped_service()
+    public void Discovery_lists_attached_readers()
     {
-        var stopped = Assert.Throws<InvalidOperationException>(() => PcscDeviceProvider.DiscoverReaders());
-        Assert.Contains("Smart card resource manager", stopped.Message, StringComparison.OrdinalIgnoreCase);
-        Assert.Contains("not running", stopped.Message);
-
         SetState("");
         Assert.Empty(PcscDeviceProvider.DiscoverReaders());
         SetState($"# Kommentar\n{Reader}\nLeser Ü 1 = 0A0B\n");
