@@ -23,7 +23,7 @@ public sealed class M1MemberTests : IAsyncLifetime
     private readonly NamedPipesClient _client = new();
     private WebApplication? _m1;
     private ServiceHost? _service;
-    private TestProvider _provider = new();
+    private readonly TestProvider _provider = new();
 
     private string[] StandInArgs(bool keepClients = true) =>
         ["--port", _port.ToString(), "--codes", "KOPPLUNG1", "--uids", "04A1B2C3,11223344", .. keepClients ? new[] { "--store", _store } : []];
