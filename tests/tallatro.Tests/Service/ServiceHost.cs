@@ -30,6 +30,7 @@ public sealed class ServiceHost : IAsyncDisposable
         {
             // Pooled SQLite connections would keep the deleted files alive.
             SqliteConnection.ClearAllPools();
+            Directory.CreateDirectory(ServicePaths.BaseDir);
             foreach (var path in new[] { ServicePaths.ConfigFile, ServicePaths.QueueDbPath, ServicePaths.HistoryDbPath })
                 File.Delete(path);
         }
