@@ -44,7 +44,8 @@ public sealed class DeviceManager : IDisposable
     {
         switch (device.Type)
         {
-            // case "PCSC": return new PcscProvider(...);
+            case "PCSC":
+                return new PcscDeviceProvider(_logger);
             case "FEIG_CDI": return new FeigCdiProvider(_loggerFactory.CreateLogger<FeigCdiProvider>());
             // case "GANTNER_DIRECT_CONNECT": return new GantnerProvider(...);
             default:
