@@ -215,18 +215,24 @@ namespace obmeNex
 
         private void RunCommandServer(CancellationToken cancellationToken)
         {
+            NamedPipeServerStream next = null;
             while (!cancellationToken.IsCancellationRequested)
             {
                 try
                 {
-                    using (NamedPipeServerStream server = new NamedPipeServerStream(CommandPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None))
+                    using (NamedPipeServerStream server = next ?? new NamedPipeServerStream(CommandPipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.None))
                     {
+                        next = null;
                         server.WaitForConnection();
                         if (cancellationToken.IsCancellationRequested)
                         {
                             break;
                         }
 
+                        // On Unix the pipe is one listening socket that closes with its last server
+                        // instance and resets the clients queued on it, so the next instance is
+                        // opened before this one closes.
+                        next = new NamedPipeServerStream(CommandPipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.None);
                         AdapterCommandDto command = ReadCommand(server);
                         AdapterCommandResponseDto response = ExecuteCommand(command);
                         WriteResponse(server, response);
@@ -239,6 +245,10 @@ namespace obmeNex
                         AdapterLog.Error("Command server failed.", ex);
                     }
                 }
+            }
+            if (next != null)
+            {
+                next.Dispose();
             }
         }
 
