@@ -1,0 +1,95 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using GAT.Comms.AccessEngine.Data;
+using Xunit;
+
+namespace tallatro.Tests.Adapter;
+
+public class AdapterPipeTests
+{
+    [Fact]
+    public void Host_starts_the_adapter_which_starts_the_terminals_of_config_json_and_reloads_on_change()
+    {
+        using var engine = AdapterHost.Start(new StringWriter(), AdapterHost.AccessDevice, AdapterHost.WriterDevice);
+
+        var access = engine.Terminals.Single(t => t.DeviceType == ManagedDeviceType.GATAccess);
+        Assert.Equal(("127.0.0.1", 9100), (access.FunlineDeviceExtension!.RemoteLocation, access.FunlineDeviceExtension.TcpPort));
+        Assert.Equal("SN1", engine.Terminals.Single(t => t.DeviceType == ManagedDeviceType.GATWriter6000F).DeviceSerialNumber);
+
+        AdapterHost.WriteConfig(AdapterHost.WriterDevice);
+        AdapterHost.WaitFor(() => engine.Terminals.Count == 1 && engine.Terminals[0].DeviceType == ManagedDeviceType.GATWriter6000F && engine.Terminals[0].IsConnected);
+    }
+
+    [Fact]
+    public void A_card_presented_reaches_the_adapter_events_pipe_as_one_json_line()
+    {
+        using var listener = new AdapterEventsListener();
+        var output = new StringWriter();
+        using var engine = AdapterHost.Start(output, AdapterHost.AccessDevice);
+
+        engine.Execute("card 1 04A1B2C3");
+
+        AdapterHost.WaitFor(() => !listener.Messages.IsEmpty);
+        var message = Assert.Single(listener.Messages);
+        Assert.EndsWith("\n", message);
+        Assert.Single(message.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+        var json = JsonDocument.Parse(message).RootElement;
+        Assert.Equal("04A1B2C3", json.GetProperty("Uid").GetString());
+        Assert.Equal("GATAccess", json.GetProperty("DeviceType").GetString());
+        Assert.Equal(engine.Terminals[0].UniqueId, json.GetProperty("DeviceUniqueId").GetString());
+        Assert.Equal("127.0.0.1", json.GetProperty("RemoteLocation").GetString());
+        Assert.Equal("9100", json.GetProperty("TcpPort").GetString());
+        Assert.Equal("GATAccessCardIdentificationRequest", json.GetProperty("EventName").GetString());
+        Assert.Contains("card 04A1B2C3 authorized", output.ToString());
+    }
+
+    [Fact]
+    public void A_writer_publishes_a_card_lying_on_it_once_until_it_is_removed()
+    {
+        using var listener = new AdapterEventsListener();
+        using var engine = AdapterHost.Start(new StringWriter(), AdapterHost.WriterDevice);
+
+        foreach (var line in new[] { "card SN1 AA01", "card SN1 AA01", "remove SN1", "card SN1 AA01", "card SN1 BB02" })
+            engine.Execute(line);
+
+        AdapterHost.WaitFor(() => listener.Messages.Any(m => m.Contains("\"Uid\":\"BB02\"")));
+        Assert.Equal(["AA01", "AA01", "BB02"], listener.Messages.Select(m => JsonDocument.Parse(m).RootElement.GetProperty("Uid").GetString()));
+    }
+
+    [Fact]
+    public void Commands_reach_the_simulated_terminal_and_an_unmanaged_device_is_refused()
+    {
+        var output = new StringWriter();
+        using var engine = AdapterHost.Start(output, AdapterHost.AccessDevice, AdapterHost.WriterDevice);
+
+        var status = Send("""{"Command":"getStatus","SerialNumber":"SN1"}""");
+        Assert.True(status.GetProperty("Success").GetBoolean());
+        Assert.True(status.GetProperty("Connected").GetBoolean());
+        Assert.Equal("SN1", status.GetProperty("SerialNumber").GetString());
+
+        Assert.True(Send("""{"Command":"controlLedBuzzer","DeviceType":"GATWriter6000F","LedOn":true,"LedColor":"Red","BuzzerOn":true,"DurationMs":500}""").GetProperty("Success").GetBoolean());
+        Assert.Contains("red LED on for 500 ms", output.ToString());
+        Assert.Contains("beep for 500 ms", output.ToString());
+
+        Assert.True(Send("""{"Command":"openDoor","RemoteLocation":"127.0.0.1","TcpPort":"9100","DurationMs":1500}""").GetProperty("Success").GetBoolean());
+        Assert.Contains("door released", output.ToString());
+
+        Assert.False(Send("""{"Command":"openDoor","SerialNumber":"SN1"}""").GetProperty("Success").GetBoolean());
+        var unmanaged = Send("""{"Command":"getStatus","SerialNumber":"SN-unbekannt"}""");
+        Assert.False(unmanaged.GetProperty("Success").GetBoolean());
+        Assert.Equal("Device not managed by adapter.", unmanaged.GetProperty("Message").GetString());
+    }
+
+    // The service's side of tallatro-gantner-adapter-commands: one line out, the answer until the adapter closes.
+    private static JsonElement Send(string command)
+    {
+        using var pipe = new NamedPipeClientStream(".", "tallatro-gantner-adapter-commands", PipeDirection.InOut);
+        pipe.Connect(2000);
+        var bytes = Encoding.UTF8.GetBytes(command + "\n");
+        pipe.Write(bytes);
+        pipe.Flush();
+        using var reader = new StreamReader(pipe);
+        return JsonDocument.Parse(reader.ReadToEnd()).RootElement;
+    }
+}
