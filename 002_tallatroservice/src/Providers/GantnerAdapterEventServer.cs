@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using tallatro_service.Services;
 
 namespace tallatro_service.Providers;
 
@@ -43,8 +44,7 @@ internal static class GantnerAdapterEventServer
     }
 
     // The adapter gives up after 250 ms, so an instance must always be listening.
-    private static NamedPipeServerStream Create() =>
-        new(PipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+    private static NamedPipeServerStream Create() => PipeFactory.Create(PipeName, PipeDirection.In);
 
     private static async Task ListenAsync(NamedPipeServerStream server, CancellationToken cancellationToken)
     {

@@ -130,6 +130,8 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
             IsConnected = connected;
             if (connected != _lastConnected || reason != _lastReason)
             {
+                logger.LogInformation("Gantner {DeviceId}: {Status} {Reason}", DeviceId, connected ? "active" : "inactive",
+                    answer == null ? "Direct.Connect-Adapter nicht erreichbar." : reason);
                 _lastConnected = connected;
                 _lastReason = reason;
                 Publish("device.status.changed", new Dictionary<string, object>
@@ -175,12 +177,12 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
             using var reader = new StreamReader(pipe, Encoding.UTF8);
             var answer = JsonSerializer.Deserialize<AdapterAnswer>(await reader.ReadToEndAsync(cancellationToken));
             if (answer is { Success: false })
-                logger.LogWarning("Gantner {DeviceId}: adapter refused {Command}: {Message}", DeviceId, command.Command, answer.Message);
+                logger.Log(Level(command), "Gantner {DeviceId}: adapter refused {Command}: {Message}", DeviceId, command.Command, answer.Message);
             return answer;
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            logger.LogWarning("Gantner {DeviceId}: adapter not reachable for {Command}: {Message}", DeviceId, command.Command, ex.Message);
+            logger.Log(Level(command), "Gantner {DeviceId}: adapter not reachable for {Command}: {Message}", DeviceId, command.Command, ex.Message);
             return null;
         }
         catch (OperationCanceledException)
@@ -188,6 +190,9 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
             return null;
         }
     }
+
+    // The status poll runs every few seconds; its outcome is logged when the status changes.
+    private static LogLevel Level(AdapterCommand command) => command.Command == "getStatus" ? LogLevel.Debug : LogLevel.Warning;
 
     private string? Parameter(string name)
     {

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using tallatro_service.Interfaces;
 using tallatro_service.Models;
+using tallatro_service.Providers;
 
 namespace tallatro_service.Services;
 
@@ -16,6 +17,7 @@ public sealed class DeviceManager : IDisposable
     private readonly ReadProcessor _reads;
     private readonly EventBroadcaster _events;
     private readonly ILogger<DeviceManager> _logger;
+    private readonly ILoggerFactory _loggerFactory;
     private readonly ConcurrentDictionary<string, DeviceStatus> _statuses = new();
     private readonly ConcurrentDictionary<string, IDisposable> _subscriptions = new();
     // Restarts run one at a time, so an update arriving while a device starts cannot leave two
@@ -27,6 +29,7 @@ public sealed class DeviceManager : IDisposable
         _reads = reads;
         _events = events;
         _logger = loggerFactory.CreateLogger<DeviceManager>();
+        _loggerFactory = loggerFactory;
     }
 
     /// <summary>
@@ -43,7 +46,7 @@ public sealed class DeviceManager : IDisposable
         {
             // case "PCSC": return new PcscProvider(...);
             // case "FEIG_CDI": return new FeigProvider(...);
-            // case "GANTNER_DIRECT_CONNECT": return new GantnerProvider(...);
+            case "GANTNER_DIRECT_CONNECT": return new GantnerDirectConnectProvider(_loggerFactory.CreateLogger<GantnerDirectConnectProvider>());
             default:
                 return null;
         }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting.WindowsServices;
+using tallatro_service.Interfaces;
 using tallatro_service.Models;
 
 namespace tallatro_service.Services;
@@ -87,6 +88,14 @@ public sealed class RpcDispatcher
             case "getQueueStats":
                 var failed = await _queue.GetFailedCountAsync(ct);
                 return new { size = await _queue.GetQueueSizeAsync(ct) - failed, failed };
+            case "controlLedBuzzer":
+                return await DeviceCommandAsync(Required<string>(p, "deviceId"), provider => provider.ControlLedBuzzerAsync(
+                    Optional<bool?>(p, "ledOn") ?? false, Optional<bool?>(p, "buzzerOn") ?? false, Optional<int?>(p, "durationMs") ?? 100,
+                    ct, Optional<string>(p, "ledColor")));
+            case "executeDeviceCommand":
+                // "output" (relay 1/2) has no counterpart in IDeviceProvider, so the provider picks its output.
+                return await DeviceCommandAsync(Required<string>(p, "deviceId"), provider => provider.ExecuteDeviceCommandAsync(
+                    Required<string>(p, "commandType"), Optional<int?>(p, "durationMs") ?? 1500, ct));
             default:
                 throw new JsonRpcException(-32601, $"Unbekannte Methode „{method}“.");
         }
@@ -165,6 +174,26 @@ public sealed class RpcDispatcher
         await _devices.StopAsync(deviceId);
         _events.Publish("device.changed", deviceId);
         return true;
+    }
+
+    /// <summary>
+    /// Runs a command on the device's provider and answers {success, error} as the test page reads it.
+    /// </summary>
+    private async Task<object> DeviceCommandAsync(string deviceId, Func<IDeviceProvider, Task<bool>> command)
+    {
+        if (_config.Current.Devices.All(d => d.Id != deviceId)) throw UnknownDevice(deviceId);
+        if (!_devices.Providers.TryGetValue(deviceId, out var provider))
+            return new { success = false, error = $"Das Gerät „{deviceId}“ ist nicht gestartet." };
+        try
+        {
+            return await command(provider)
+                ? new { success = true, error = (string?)null }
+                : new { success = false, error = (string?)"Das Gerät hat den Befehl nicht ausgeführt. Details im Dienstprotokoll." };
+        }
+        catch (Exception ex)
+        {
+            return new { success = false, error = (string?)$"Der Befehl ist fehlgeschlagen: {ex.Message}" };
+        }
     }
 
     private static JsonRpcException UnknownDevice(string deviceId) =>

@@ -24,19 +24,28 @@ internal static class AdapterHost
     public static DirectConnectEngine Start(TextWriter output, params string[] devices)
     {
         WriteConfig(devices);
-        var engine = new DirectConnectEngine(TextWriter.Synchronized(output));
-        engine.LoadAdapter(Path.Combine(AppContext.BaseDirectory, "obmeNex.dll"));
+        var engine = Load(output);
         WaitFor(() => engine.Terminals.Count(t => t.IsConnected) == devices.Length);
         return engine;
     }
 
-    public static void WaitFor(Func<bool> condition, int timeoutMs = 5000)
+    public static DirectConnectEngine Load(TextWriter output)
+    {
+        var engine = new DirectConnectEngine(TextWriter.Synchronized(output));
+        engine.LoadAdapter(Path.Combine(AppContext.BaseDirectory, "obmeNex.dll"));
+        return engine;
+    }
+
+    public static void WaitFor(Func<bool> condition, int timeoutMs = 5000) =>
+        WaitForAsync(() => Task.FromResult(condition()), timeoutMs).GetAwaiter().GetResult();
+
+    public static async Task WaitForAsync(Func<Task<bool>> condition, int timeoutMs = 5000)
     {
         var watch = Stopwatch.StartNew();
-        while (!condition())
+        while (!await condition())
         {
             Assert.True(watch.ElapsedMilliseconds < timeoutMs, "Bedingung nicht rechtzeitig erfüllt.");
-            Thread.Sleep(20);
+            await Task.Delay(20);
         }
     }
 }
