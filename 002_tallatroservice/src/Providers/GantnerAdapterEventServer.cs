@@ -48,30 +48,26 @@ internal static class GantnerAdapterEventServer
 
     private static async Task ListenAsync(NamedPipeServerStream server, CancellationToken cancellationToken)
     {
-        while (true)
+        try
         {
-            try
+            while (true)
             {
                 await server.WaitForConnectionAsync(cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-                await server.DisposeAsync();
-                return;
-            }
-            // On Unix the pipe closes with its last instance and resets clients queued on it, so
-            // the next instance is opened before this one is read and closed.
-            var connected = server;
-            try
-            {
+                var connected = server;
+                // On Unix the pipe closes with its last instance and resets clients queued on it,
+                // so the next instance is opened before this one is read and closed.
                 server = Create();
+                _ = Task.Run(() => ReadAsync(connected));
             }
-            catch (Exception ex)
-            {
-                _logger?.LogError(ex, "Gantner adapter events: pipe could not be opened again.");
-            }
-            _ = Task.Run(() => ReadAsync(connected));
         }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogError(ex, "Gantner adapter events: the pipe could not be opened again; cards are no longer received.");
+        }
+        await server.DisposeAsync();
     }
 
     private static async Task ReadAsync(NamedPipeServerStream connection)

@@ -59,15 +59,15 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
         return answer?.Success == true;
     }
 
-    /// <summary>The adapter knows openDoor and unlockDevice; other command types are not sent.</summary>
+    /// <summary>
+    /// The adapter opens the door for openDoor and unlockDevice; any other command type gets LED and
+    /// buzzer, as IDeviceProvider's default does.
+    /// </summary>
     public async Task<bool> ExecuteDeviceCommandAsync(string commandType, int durationMs = 1500, CancellationToken cancellationToken = default, string? ledColor = null)
     {
         if (!string.Equals(commandType, "openDoor", StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(commandType, "unlockDevice", StringComparison.OrdinalIgnoreCase))
-        {
-            logger.LogWarning("Gantner {DeviceId}: command {CommandType} is not supported by the adapter.", DeviceId, commandType);
-            return false;
-        }
+            return await ControlLedBuzzerAsync(true, true, durationMs, cancellationToken, ledColor);
         var answer = await SendAsync(new AdapterCommand(commandType) { DurationMs = durationMs }, cancellationToken);
         return answer?.Success == true;
     }
@@ -118,6 +118,8 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
         while (!cancellationToken.IsCancellationRequested)
         {
             var answer = await SendAsync(new AdapterCommand("getStatus"), cancellationToken);
+            if (cancellationToken.IsCancellationRequested)
+                return;
             var connected = answer is { Success: true, Connected: true };
             // Without a reason the app shows its own hint to check Direct.Connect and the network.
             var reason = answer switch
