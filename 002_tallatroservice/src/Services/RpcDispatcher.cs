@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using tallatro_service.Interfaces;
 using tallatro_service.Models;
+using tallatro_service.Providers;
 
 namespace tallatro_service.Services;
 
@@ -96,6 +97,16 @@ public sealed class RpcDispatcher
                 // "output" (relay 1/2) has no counterpart in IDeviceProvider, so the provider picks its output.
                 return await DeviceCommandAsync(Required<string>(p, "deviceId"), provider => provider.ExecuteDeviceCommandAsync(
                     Required<string>(p, "commandType"), Optional<int?>(p, "durationMs") ?? 1500, ct));
+            case "discoverPcscReaders":
+                try
+                {
+                    return PcscDeviceProvider.DiscoverReaders();
+                }
+                catch (InvalidOperationException ex)
+                {
+                    // A PC/SC failure is the machine's state, not a fault of the service.
+                    throw new JsonRpcException(-32000, ex.Message);
+                }
             default:
                 throw new JsonRpcException(-32601, $"Unbekannte Methode „{method}“.");
         }
