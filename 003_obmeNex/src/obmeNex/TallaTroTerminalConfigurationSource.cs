@@ -10,7 +10,7 @@ namespace obmeNex
 {
     /// <summary>
     /// Builds the terminal XML from the service's config.json. It returns an empty string when the
-    /// file is missing, has no matching devices, or fails to read.
+    /// file is missing or has no matching devices, and null when it fails to read.
     /// </summary>
     internal static class TallaTroTerminalConfigurationSource
     {
@@ -83,7 +83,7 @@ namespace obmeNex
             catch (Exception ex)
             {
                 AdapterLog.Error("Service config read failed.", ex);
-                return string.Empty;
+                return null;
             }
         }
 

@@ -42,6 +42,7 @@ namespace obmeNex
         private readonly List<IDeviceInformation> _managedDevices = new List<IDeviceInformation>();
         private readonly object _deviceSync = new object();
         private string _terminalConfiguration = DefaultTerminalConfiguration;
+        private bool _terminalConfigurationFromService;
         private FileSystemWatcher _configWatcher;
         private Timer _configReloadTimer;
         private CancellationTokenSource _commandServerCancellation;
@@ -69,10 +70,18 @@ namespace obmeNex
                 if (!string.IsNullOrWhiteSpace(serviceConfiguration))
                 {
                     _terminalConfiguration = serviceConfiguration;
+                    _terminalConfigurationFromService = true;
                     AdapterLog.Info("TerminalConfiguration loaded from service config.");
                 }
                 else
                 {
+                    // A readable service config without Gantner devices stops the terminals that an
+                    // earlier one started; an unreadable one (null) keeps them.
+                    if (serviceConfiguration != null && _terminalConfigurationFromService)
+                    {
+                        _terminalConfiguration = DefaultTerminalConfiguration;
+                        _terminalConfigurationFromService = false;
+                    }
                     AdapterLog.Info("TerminalConfiguration fallback/default is used.");
                 }
                 return _terminalConfiguration;
@@ -143,6 +152,7 @@ namespace obmeNex
             if (!string.IsNullOrWhiteSpace(updatedConfiguration))
             {
                 _terminalConfiguration = updatedConfiguration;
+                _terminalConfigurationFromService = false;
                 AdapterLog.Info("UpdateTerminalConfiguration accepted custom configuration length=" + updatedConfiguration.Length);
             }
             return new AdapterResult(true, 0, "");

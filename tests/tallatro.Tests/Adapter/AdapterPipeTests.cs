@@ -19,6 +19,10 @@ public class AdapterPipeTests
 
         AdapterHost.WriteConfig(AdapterHost.WriterDevice);
         AdapterHost.WaitFor(() => engine.Terminals.Count == 1 && engine.Terminals[0].DeviceType == ManagedDeviceType.GATWriter6000F && engine.Terminals[0].IsConnected);
+
+        // The last Gantner device removed: its terminal stops too.
+        AdapterHost.WriteConfig("""{"id":"pc","type":"PCSC","name":"Leser","parameters":{"ReaderName":"R"}}""");
+        AdapterHost.WaitFor(() => engine.Terminals.Count == 0);
     }
 
     [Fact]
