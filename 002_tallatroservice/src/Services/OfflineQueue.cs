@@ -229,29 +229,6 @@ public sealed class OfflineQueue : IDisposable
         }
     }
 
-    /// <summary>
-    /// Whether the row has been given up: stopped (-1) or out of attempts (5 or more), so that
-    /// DequeueAsync no longer returns it.
-    /// </summary>
-    public async Task<bool> IsGivenUpAsync(Guid eventId, CancellationToken cancellationToken = default)
-    {
-        await _dbLock.WaitAsync(cancellationToken);
-        try
-        {
-            await using var connection = new SqliteConnection($"Data Source={_dbPath}");
-            await connection.OpenAsync(cancellationToken);
-
-            var cmd = connection.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE EventId = @eventId AND (Attempts < 0 OR Attempts >= 5)";
-            cmd.Parameters.AddWithValue("@eventId", eventId.ToString());
-            return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken)) > 0;
-        }
-        finally
-        {
-            _dbLock.Release();
-        }
-    }
-
     public async Task<int> GetQueueSizeAsync(CancellationToken cancellationToken = default)
     {
         await _dbLock.WaitAsync(cancellationToken);
@@ -276,7 +253,13 @@ public sealed class OfflineQueue : IDisposable
     /// Rows given up (Attempts -1 after a stop) or exhausted (5 attempts), which DequeueAsync no
     /// longer returns.
     /// </summary>
-    public async Task<int> GetFailedCountAsync(CancellationToken cancellationToken = default)
+    public Task<int> GetFailedCountAsync(CancellationToken cancellationToken = default)
+        => CountGivenUpAsync(null, cancellationToken);
+
+    public async Task<bool> IsGivenUpAsync(Guid eventId, CancellationToken cancellationToken = default)
+        => await CountGivenUpAsync(eventId, cancellationToken) > 0;
+
+    private async Task<int> CountGivenUpAsync(Guid? eventId, CancellationToken cancellationToken)
     {
         await _dbLock.WaitAsync(cancellationToken);
         try
@@ -285,9 +268,10 @@ public sealed class OfflineQueue : IDisposable
             await connection.OpenAsync(cancellationToken);
 
             var cmd = connection.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE Attempts = @givenUp OR Attempts >= @maxAttempts";
+            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE (Attempts = @givenUp OR Attempts >= @maxAttempts) AND (@eventId IS NULL OR EventId = @eventId)";
             cmd.Parameters.AddWithValue("@givenUp", -1);
             cmd.Parameters.AddWithValue("@maxAttempts", 5);
+            cmd.Parameters.AddWithValue("@eventId", (object?)eventId?.ToString() ?? DBNull.Value);
             return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
         }
         finally
