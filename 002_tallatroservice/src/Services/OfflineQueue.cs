@@ -253,7 +253,13 @@ public sealed class OfflineQueue : IDisposable
     /// Rows given up (Attempts -1 after a stop) or exhausted (5 attempts), which DequeueAsync no
     /// longer returns.
     /// </summary>
-    public async Task<int> GetFailedCountAsync(CancellationToken cancellationToken = default)
+    public Task<int> GetFailedCountAsync(CancellationToken cancellationToken = default)
+        => CountGivenUpAsync(null, cancellationToken);
+
+    public async Task<bool> IsGivenUpAsync(Guid eventId, CancellationToken cancellationToken = default)
+        => await CountGivenUpAsync(eventId, cancellationToken) > 0;
+
+    private async Task<int> CountGivenUpAsync(Guid? eventId, CancellationToken cancellationToken)
     {
         await _dbLock.WaitAsync(cancellationToken);
         try
@@ -262,9 +268,10 @@ public sealed class OfflineQueue : IDisposable
             await connection.OpenAsync(cancellationToken);
 
             var cmd = connection.CreateCommand();
-            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE Attempts = @givenUp OR Attempts >= @maxAttempts";
+            cmd.CommandText = "SELECT COUNT(*) FROM Events WHERE (Attempts = @givenUp OR Attempts >= @maxAttempts) AND (@eventId IS NULL OR EventId = @eventId)";
             cmd.Parameters.AddWithValue("@givenUp", -1);
             cmd.Parameters.AddWithValue("@maxAttempts", 5);
+            cmd.Parameters.AddWithValue("@eventId", (object?)eventId?.ToString() ?? DBNull.Value);
             return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
         }
         finally
