@@ -2,7 +2,6 @@ using System.Text.Json;
 using tallatro.Models;
 using tallatro.Services;
 using tallatro.Tests.Service;
-using tallatro_service.Services;
 using Xunit;
 
 namespace tallatro.Tests.Adapter;
@@ -31,8 +30,6 @@ public sealed class GantnerServiceTests
     public async Task Gantner_devices_added_in_the_app_run_in_the_adapter_report_cards_and_take_commands()
     {
         var client = new NamedPipesClient();
-        // ServiceHost deletes config.json, which fails while the data folder does not exist yet.
-        Directory.CreateDirectory(ServicePaths.BaseDir);
         await using var service = await ServiceHost.StartAsync();
         var output = new StringWriter();
         using var engine = AdapterHost.Load(output);
