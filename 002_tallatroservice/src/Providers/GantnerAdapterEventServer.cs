@@ -26,9 +26,9 @@ internal static class GantnerAdapterEventServer
             if (_running != null)
                 return;
             _running = new CancellationTokenSource();
-            var first = Create();
-            var token = _running.Token;
-            _ = Task.Run(() => ListenAsync(first, token));
+            // The adapter gives up after 250 ms, so an instance must always be listening.
+            PipeFactory.AcceptAsync(PipeName, PipeDirection.In, connected => _ = Task.Run(() => ReadAsync(connected)),
+                logger, _running.Token);
         }
     }
 
@@ -41,33 +41,6 @@ internal static class GantnerAdapterEventServer
             _running?.Cancel();
             _running = null;
         }
-    }
-
-    // The adapter gives up after 250 ms, so an instance must always be listening.
-    private static NamedPipeServerStream Create() => PipeFactory.Create(PipeName, PipeDirection.In);
-
-    private static async Task ListenAsync(NamedPipeServerStream server, CancellationToken cancellationToken)
-    {
-        try
-        {
-            while (true)
-            {
-                await server.WaitForConnectionAsync(cancellationToken);
-                var connected = server;
-                // On Unix the pipe closes with its last instance and resets clients queued on it,
-                // so the next instance is opened before this one is read and closed.
-                server = Create();
-                _ = Task.Run(() => ReadAsync(connected));
-            }
-        }
-        catch (OperationCanceledException)
-        {
-        }
-        catch (Exception ex)
-        {
-            _logger?.LogError(ex, "Gantner adapter events: the pipe could not be opened again; cards are no longer received.");
-        }
-        await server.DisposeAsync();
     }
 
     private static async Task ReadAsync(NamedPipeServerStream connection)

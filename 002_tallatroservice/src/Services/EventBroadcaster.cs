@@ -28,33 +28,10 @@ public sealed class EventBroadcaster : IDisposable
 
     public void Start()
     {
-        // The first instance is created here, so listeners can connect as soon as Start returns.
-        var first = PipeFactory.Create(PipeName, PipeDirection.Out);
-        _acceptLoop = AcceptLoopAsync(first, _cts.Token);
-    }
-
-    private async Task AcceptLoopAsync(NamedPipeServerStream next, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
+        _acceptLoop = PipeFactory.AcceptAsync(PipeName, PipeDirection.Out, listener =>
         {
-            try
-            {
-                await next.WaitForConnectionAsync(ct);
-                lock (_lock) _listeners.Add(next);
-            }
-            catch (OperationCanceledException)
-            {
-                next.Dispose();
-                return;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "[EventBroadcaster] Listener connection failed");
-                next.Dispose();
-            }
-            next = PipeFactory.Create(PipeName, PipeDirection.Out);
-        }
-        next.Dispose();
+            lock (_lock) _listeners.Add(listener);
+        }, _logger, _cts.Token);
     }
 
     /// <summary>

@@ -35,34 +35,9 @@ public sealed class JsonRpcPipeServer : IDisposable
 
     public void Start()
     {
-        var first = PipeFactory.Create(PipeName, PipeDirection.InOut);
-        _acceptLoop = AcceptLoopAsync(first, _cts.Token);
-    }
-
-    private async Task AcceptLoopAsync(NamedPipeServerStream next, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            try
-            {
-                await next.WaitForConnectionAsync(ct);
-                var connected = next;
-                // Each connection is served on its own, so a slow method does not hold up others.
-                _ = Task.Run(() => ServeAsync(connected, ct));
-            }
-            catch (OperationCanceledException)
-            {
-                next.Dispose();
-                return;
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "[JsonRpcPipeServer] Client connection failed");
-                next.Dispose();
-            }
-            next = PipeFactory.Create(PipeName, PipeDirection.InOut);
-        }
-        next.Dispose();
+        // Each connection is served on its own, so a slow method does not hold up others.
+        _acceptLoop = PipeFactory.AcceptAsync(PipeName, PipeDirection.InOut,
+            connected => _ = Task.Run(() => ServeAsync(connected, _cts.Token)), _logger, _cts.Token);
     }
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken ct)

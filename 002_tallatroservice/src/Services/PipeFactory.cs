@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using Microsoft.Extensions.Logging;
 
 namespace tallatro_service.Services;
 
@@ -26,5 +27,42 @@ public static class PipeFactory
         }
         return new NamedPipeServerStream(pipeName, direction, NamedPipeServerStream.MaxAllowedServerInstances,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+    }
+
+    /// <summary>
+    /// Hands each connection to onConnected until cancelled. The first instance exists when this
+    /// returns, and the next one is opened before a connection is handed on, because on Unix the
+    /// pipe closes with its last instance and resets the clients waiting on it.
+    /// </summary>
+    public static Task AcceptAsync(string pipeName, PipeDirection direction, Action<NamedPipeServerStream> onConnected,
+        ILogger logger, CancellationToken ct)
+    {
+        var first = Create(pipeName, direction);
+        return Task.Run(async () =>
+        {
+            var next = first;
+            while (!ct.IsCancellationRequested)
+            {
+                try
+                {
+                    await next.WaitForConnectionAsync(ct);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    logger.LogWarning(ex, "Pipe {PipeName}: connection failed", pipeName);
+                    next.Dispose();
+                    next = Create(pipeName, direction);
+                    continue;
+                }
+                var connected = next;
+                next = Create(pipeName, direction);
+                onConnected(connected);
+            }
+            next.Dispose();
+        });
     }
 }
