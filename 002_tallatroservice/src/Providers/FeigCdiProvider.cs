@@ -39,9 +39,9 @@ public sealed class FeigCdiProvider : IDeviceProvider
     private Task? _loop;
     private string? _lastStatus;
 
-    public FeigCdiProvider(ILogger<FeigCdiProvider>? logger = null)
+    public FeigCdiProvider(ILogger? logger = null)
     {
-        _logger = logger ?? NullLogger<FeigCdiProvider>.Instance;
+        _logger = logger ?? NullLogger.Instance;
     }
 
     public string DeviceId => _config.Id;

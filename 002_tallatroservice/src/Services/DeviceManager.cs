@@ -17,7 +17,6 @@ public sealed class DeviceManager : IDisposable
     private readonly ReadProcessor _reads;
     private readonly EventBroadcaster _events;
     private readonly ILogger<DeviceManager> _logger;
-    private readonly ILoggerFactory _loggerFactory;
     private readonly ConcurrentDictionary<string, DeviceStatus> _statuses = new();
     private readonly ConcurrentDictionary<string, IDisposable> _subscriptions = new();
     // Restarts run one at a time, so an update arriving while a device starts cannot leave two
@@ -29,7 +28,6 @@ public sealed class DeviceManager : IDisposable
         _reads = reads;
         _events = events;
         _logger = loggerFactory.CreateLogger<DeviceManager>();
-        _loggerFactory = loggerFactory;
     }
 
     /// <summary>
@@ -46,8 +44,10 @@ public sealed class DeviceManager : IDisposable
         {
             case "PCSC":
                 return new PcscDeviceProvider(_logger);
-            case "FEIG_CDI": return new FeigCdiProvider(_loggerFactory.CreateLogger<FeigCdiProvider>());
-            // case "GANTNER_DIRECT_CONNECT": return new GantnerProvider(...);
+            case "FEIG_CDI":
+                return new FeigCdiProvider(_logger);
+            case "GANTNER_DIRECT_CONNECT":
+                return new GantnerDirectConnectProvider(_logger);
             default:
                 return null;
         }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting.WindowsServices;
+using tallatro_service.Interfaces;
 using tallatro_service.Models;
 using tallatro_service.Providers;
 
@@ -90,6 +91,17 @@ public sealed class RpcDispatcher
             case "getQueueStats":
                 var failed = await _queue.GetFailedCountAsync(ct);
                 return new { size = await _queue.GetQueueSizeAsync(ct) - failed, failed };
+            case "controlLedBuzzer":
+                return await DeviceCommandAsync(Required<string>(p, "deviceId"), provider => provider.ControlLedBuzzerAsync(
+                    Optional<bool?>(p, "ledOn") ?? false, Optional<bool?>(p, "buzzerOn") ?? false, Optional<int?>(p, "durationMs") ?? 100,
+                    ct, Optional<string>(p, "ledColor")));
+            case "executeDeviceCommand":
+                // "output" (relay 1/2) has no counterpart in IDeviceProvider: a FEIG reader takes it through
+                // its own SwitchOutputAsync, other providers pick their output.
+                var output = Optional<string>(p, "output");
+                return await DeviceCommandAsync(Required<string>(p, "deviceId"), provider => output != null && provider is FeigCdiProvider feig
+                    ? feig.SwitchOutputAsync(output, Optional<int?>(p, "durationMs") ?? 1500, ct)
+                    : provider.ExecuteDeviceCommandAsync(Required<string>(p, "commandType"), Optional<int?>(p, "durationMs") ?? 1500, ct));
             case "testFeigConnection":
                 var (success, message) = await FeigCdiProvider.TestConnectionAsync(Optional<string>(p, "connectionType"),
                     Optional<string>(p, "ipAddress"), Optional<string>(p, "port"), Optional<string>(p, "readerType"), ct);
@@ -222,6 +234,26 @@ public sealed class RpcDispatcher
         await _devices.StopAsync(deviceId);
         _events.Publish("device.changed", deviceId);
         return true;
+    }
+
+    /// <summary>
+    /// Runs a command on the device's provider and answers {success, error} as the test page reads it.
+    /// </summary>
+    private async Task<object> DeviceCommandAsync(string deviceId, Func<IDeviceProvider, Task<bool>> command)
+    {
+        if (_config.Current.Devices.All(d => d.Id != deviceId)) throw UnknownDevice(deviceId);
+        if (!_devices.Providers.TryGetValue(deviceId, out var provider))
+            return new { success = false, error = $"Das Gerät „{deviceId}“ ist nicht gestartet." };
+        try
+        {
+            return await command(provider)
+                ? new { success = true, error = (string?)null }
+                : new { success = false, error = (string?)"Das Gerät hat den Befehl nicht ausgeführt. Details im Dienstprotokoll." };
+        }
+        catch (Exception ex)
+        {
+            return new { success = false, error = (string?)$"Der Befehl ist fehlgeschlagen: {ex.Message}" };
+        }
     }
 
     private static JsonRpcException UnknownDevice(string deviceId) =>
