@@ -100,6 +100,8 @@ public sealed class M1MemberTests : IAsyncLifetime
         _provider.Emit("card.uid", new() { ["uid"] = "04A1B2C3" }, DateTimeOffset.UtcNow);
         Assert.Equal("error", await ResultOfAsync("04A1B2C3"));
         _provider.Emit("card.uid", new() { ["uid"] = "11223344" }, DateTimeOffset.UtcNow);
+        // A settings save that leaves the credentials alone must not lift the stop.
+        await Call("setRfidSettings", ("uidDebounceSeconds", 2));
         await Task.Delay(2000);
         Assert.Equal("queued", (await ReadAsync("11223344"))?.Result);
         Assert.Equal(("1", "1"), await QueueStatsAsync());
