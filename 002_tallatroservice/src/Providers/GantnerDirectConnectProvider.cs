@@ -1,4 +1,6 @@
 using System.IO.Pipes;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
@@ -17,17 +19,16 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
     private const string CommandPipeName = "tallatro-gantner-adapter-commands";
     private static readonly TimeSpan StatusInterval = TimeSpan.FromSeconds(2);
 
-    private readonly List<IObserver<DeviceEvent>> _observers = [];
+    private readonly Subject<DeviceEvent> _events = new();
     private DeviceConfig _config = new();
     private CancellationTokenSource? _running;
     private bool? _lastConnected;
     private string? _lastReason;
-    private TaskCompletionSource<string>? _nextUid;
 
     public string DeviceId => _config.Id;
     public string DeviceType => _config.Type;
     public bool IsConnected { get; private set; }
-    public IObservable<DeviceEvent> Events => new Observable(this);
+    public IObservable<DeviceEvent> Events => _events;
 
     public Task InitializeAsync(DeviceConfig config, CancellationToken cancellationToken = default)
     {
@@ -73,13 +74,8 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
     }
 
     /// <summary>The adapter has no read command, so this waits for the next card the terminal reports.</summary>
-    public async Task<string> ReadUidAsync(CancellationToken cancellationToken = default)
-    {
-        var next = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        Interlocked.Exchange(ref _nextUid, next)?.TrySetCanceled();
-        using var _ = cancellationToken.Register(() => next.TrySetCanceled(cancellationToken));
-        return await next.Task;
-    }
+    public async Task<string> ReadUidAsync(CancellationToken cancellationToken = default) =>
+        (string)(await _events.FirstAsync(e => e.EventType == "card.uid").RunAsync(cancellationToken)).Payload["uid"];
 
     public void Dispose() => StopAsync().GetAwaiter().GetResult();
 
@@ -110,7 +106,6 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
             ["remoteLocation"] = card.RemoteLocation ?? "",
             ["serialNumber"] = card.SerialNumber ?? "",
         });
-        Interlocked.Exchange(ref _nextUid, null)?.TrySetResult(card.Uid ?? "");
     }
 
     private async Task PollStatusAsync(CancellationToken cancellationToken)
@@ -210,24 +205,7 @@ public sealed class GantnerDirectConnectProvider(ILogger logger) : IDeviceProvid
     {
         var deviceEvent = new DeviceEvent(Guid.NewGuid(), "gantner-direct-connect", DeviceId, DeviceType,
             Guid.TryParse(_config.SiteId, out var siteId) ? siteId : null, eventType, payload, DateTimeOffset.UtcNow);
-        IObserver<DeviceEvent>[] observers;
-        lock (_observers) observers = [.. _observers];
-        foreach (var observer in observers)
-            observer.OnNext(deviceEvent);
-    }
-
-    private sealed class Observable(GantnerDirectConnectProvider provider) : IObservable<DeviceEvent>
-    {
-        public IDisposable Subscribe(IObserver<DeviceEvent> observer)
-        {
-            lock (provider._observers) provider._observers.Add(observer);
-            return new Subscription(() => { lock (provider._observers) provider._observers.Remove(observer); });
-        }
-    }
-
-    private sealed class Subscription(Action dispose) : IDisposable
-    {
-        public void Dispose() => dispose();
+        _events.OnNext(deviceEvent);
     }
 
     /// <summary>AdapterCommandDto of the adapter; its DataContract reads these PascalCase names.</summary>

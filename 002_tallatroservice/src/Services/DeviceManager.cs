@@ -78,7 +78,7 @@ public sealed class DeviceManager : IDisposable
         try
         {
             await StopCoreAsync(device.Id);
-            _subscriptions[device.Id] = provider.Events.Subscribe(new Observer(e => OnProviderEvent(device, e)));
+            _subscriptions[device.Id] = provider.Events.Subscribe(e => OnProviderEvent(device, e));
             Providers[device.Id] = provider;
             await provider.InitializeAsync(device);
             await provider.StartAsync();
@@ -157,12 +157,5 @@ public sealed class DeviceManager : IDisposable
     public void Dispose()
     {
         foreach (var id in Providers.Keys.ToList()) StopAsync(id).GetAwaiter().GetResult();
-    }
-
-    private sealed class Observer(Action<DeviceEvent> onNext) : IObserver<DeviceEvent>
-    {
-        public void OnNext(DeviceEvent value) => onNext(value);
-        public void OnError(Exception error) { }
-        public void OnCompleted() { }
     }
 }
