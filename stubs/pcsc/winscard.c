@@ -1,10 +1,11 @@
 /* Stands in for the Windows PC/SC subsystem (winscard.dll and the Smart Card service with its
  * readers): the SCard* calls of the service's PcscDeviceProvider, with their Windows signatures.
  *
- * The tester's state file (path in TALLATRO_PCSC_STATE, default /tmp/tallatro-pcsc.txt) is the
- * resource manager: while it is missing the service is "not running". Each other line names an
- * attached reader, optionally followed by " = " and the UID (hex) of the card lying on it.
- * Lines starting with '#' are comments. The file is read again on every call. */
+ * The tester's state file (path in TALLATRO_PCSC_STATE, default $TMPDIR/tallatro-pcsc.txt, with
+ * /tmp when TMPDIR is unset) is the resource manager: while it is missing the service is "not
+ * running". Each other line names an attached reader, optionally followed by " = " and the UID
+ * (hex) of the card lying on it. Lines starting with '#' are comments. The file is read again on
+ * every call. */
 #include <ctype.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -72,8 +73,10 @@ static char *trim(char *s)
  * the lock. */
 static int load(void)
 {
-    const char *path = getenv("TALLATRO_PCSC_STATE");
-    FILE *f = fopen(path && *path ? path : "/tmp/tallatro-pcsc.txt", "r");
+    const char *path = getenv("TALLATRO_PCSC_STATE"), *tmp = getenv("TMPDIR");
+    char dflt[4096];
+    snprintf(dflt, sizeof dflt, "%s/tallatro-pcsc.txt", tmp && *tmp ? tmp : "/tmp");
+    FILE *f = fopen(path && *path ? path : dflt, "r");
     if (!f) return 0;
     for (int i = 0; i < reader_count; i++) readers[i].attached = 0;
     char line[2 * NAME_LEN];

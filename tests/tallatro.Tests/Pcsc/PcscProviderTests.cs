@@ -28,7 +28,7 @@ public sealed class PcscProviderTests : IDisposable
     /// <summary>Writes the stand-in's state file at once (null: Smart Card service not running).</summary>
     internal static void SetState(string? lines)
     {
-        var path = Environment.GetEnvironmentVariable("TALLATRO_PCSC_STATE") is { Length: > 0 } p ? p : "/tmp/tallatro-pcsc.txt";
+        var path = Environment.GetEnvironmentVariable("TALLATRO_PCSC_STATE") is { Length: > 0 } p ? p : Path.Combine(Path.GetTempPath(), "tallatro-pcsc.txt");
         if (lines == null)
         {
             File.Delete(path);
