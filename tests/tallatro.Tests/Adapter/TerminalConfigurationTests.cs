@@ -26,4 +26,18 @@ public class TerminalConfigurationTests
         Assert.Equal("GATWriter6000F", terminals[1].Element("type")!.Value);
         Assert.Equal("SN1", terminals[1].Element("serialNumber")!.Value);
     }
+
+    [Fact]
+    public void A_configuration_the_host_sets_is_offered_back_while_config_json_has_no_Gantner_device()
+    {
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "dorvoRo", "tallatro-service", "config.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, """{"devices":[{"id":"pc","type":"PCSC","name":"Leser","parameters":{"ReaderName":"R"}}]}""");
+        const string xml = "<terminals><terminal><type>GATAccess</type><remoteLocation>127.0.0.1</remoteLocation></terminal></terminals>";
+
+        using var adapter = new obmeNex.obmeNex();
+        Assert.True(adapter.UpdateTerminalConfiguration(xml).Success);
+
+        Assert.Equal(xml, adapter.TerminalConfiguration);
+    }
 }
