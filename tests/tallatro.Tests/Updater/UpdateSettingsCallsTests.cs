@@ -1,5 +1,6 @@
 using tallatro.Services;
 using Xunit;
+using static tallatro.Controls.UpdateSettings;
 using StandIn = UpdaterStandIn.Program;
 
 namespace tallatro.Tests.Updater;
@@ -18,7 +19,7 @@ public class UpdateSettingsCallsTests
         using var client = new NamedPipesClient("tallatro-updater");
         try
         {
-            // The same calls, parameters and record shapes as UpdateSettings.
+            // The same calls and parameters as UpdateSettings, with its own records.
             var policy = new Policy(true, 6, true, false, "time", "06:30");
             await client.CallAsync<Info>("save", new() { ["policy"] = policy });
             var info = await client.CallAsync<Info>("info");
@@ -42,10 +43,4 @@ public class UpdateSettingsCallsTests
             File.Delete(StandIn.StateFile);
         }
     }
-
-    // Mirrors of the records in 001_tallatro/src/Controls/UpdateSettings.xaml.cs.
-    sealed record Policy(bool AutomaticChecks, int IntervalHours, bool AutomaticDownload, bool Paused, string Mode, string Time);
-    sealed record Release(string Version);
-    sealed record State(string Status, bool Ready, Release? Release, DateTimeOffset? LastCheck, bool Error);
-    sealed record Info(string InstalledVersion, Policy Policy, State State, bool IsBusy);
 }
