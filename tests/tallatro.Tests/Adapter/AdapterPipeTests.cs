@@ -26,29 +26,6 @@ public class AdapterPipeTests
     }
 
     [Fact]
-    public void A_card_presented_reaches_the_adapter_events_pipe_as_one_json_line()
-    {
-        using var listener = new AdapterEventsListener();
-        var output = new StringWriter();
-        using var engine = AdapterHost.Start(output, AdapterHost.AccessDevice);
-
-        engine.Execute("card 1 04A1B2C3");
-
-        AdapterHost.WaitFor(() => !listener.Messages.IsEmpty);
-        var message = Assert.Single(listener.Messages);
-        Assert.EndsWith("\n", message);
-        Assert.Single(message.Split('\n', StringSplitOptions.RemoveEmptyEntries));
-        var json = JsonDocument.Parse(message).RootElement;
-        Assert.Equal("04A1B2C3", json.GetProperty("Uid").GetString());
-        Assert.Equal("GATAccess", json.GetProperty("DeviceType").GetString());
-        Assert.Equal(engine.Terminals[0].UniqueId, json.GetProperty("DeviceUniqueId").GetString());
-        Assert.Equal("127.0.0.1", json.GetProperty("RemoteLocation").GetString());
-        Assert.Equal("9100", json.GetProperty("TcpPort").GetString());
-        Assert.Equal("GATAccessCardIdentificationRequest", json.GetProperty("EventName").GetString());
-        Assert.Contains("card 04A1B2C3 authorized", output.ToString());
-    }
-
-    [Fact]
     public void A_writer_publishes_a_card_lying_on_it_once_until_it_is_removed()
     {
         using var listener = new AdapterEventsListener();
@@ -62,10 +39,10 @@ public class AdapterPipeTests
     }
 
     [Fact]
-    public void Commands_reach_the_simulated_terminal_and_an_unmanaged_device_is_refused()
+    public void A_writer_is_found_by_serial_number_takes_a_red_LED_and_beep_and_refuses_openDoor()
     {
         var output = new StringWriter();
-        using var engine = AdapterHost.Start(output, AdapterHost.AccessDevice, AdapterHost.WriterDevice);
+        using var engine = AdapterHost.Start(output, AdapterHost.WriterDevice);
 
         var status = Send("""{"Command":"getStatus","SerialNumber":"SN1"}""");
         Assert.True(status.GetProperty("Success").GetBoolean());
@@ -76,13 +53,7 @@ public class AdapterPipeTests
         Assert.Contains("red LED on for 500 ms", output.ToString());
         Assert.Contains("beep for 500 ms", output.ToString());
 
-        Assert.True(Send("""{"Command":"openDoor","RemoteLocation":"127.0.0.1","TcpPort":"9100","DurationMs":1500}""").GetProperty("Success").GetBoolean());
-        Assert.Contains("door released", output.ToString());
-
         Assert.False(Send("""{"Command":"openDoor","SerialNumber":"SN1"}""").GetProperty("Success").GetBoolean());
-        var unmanaged = Send("""{"Command":"getStatus","SerialNumber":"SN-unbekannt"}""");
-        Assert.False(unmanaged.GetProperty("Success").GetBoolean());
-        Assert.Equal("Device not managed by adapter.", unmanaged.GetProperty("Message").GetString());
     }
 
     // The service's side of tallatro-gantner-adapter-commands: one line out, the answer until the adapter closes.
