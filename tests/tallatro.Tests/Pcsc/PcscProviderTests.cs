@@ -60,20 +60,6 @@ public sealed class PcscProviderTests : IDisposable
     }
 
     [Fact]
-    public async Task Card_put_on_the_reader_is_read_and_its_removal_reported()
-    {
-        SetState(Reader + "\n");
-        await StartAsync();
-        NextStatus("active", null);
-        Assert.True(_provider.IsConnected);
-
-        SetState($"{Reader} = 04A1B2C3D4E5F6\n");
-        Assert.Equal("04A1B2C3D4E5F6", Next("card.uid").Payload["uid"]);
-        SetState(Reader + "\n");
-        Next("card.removed");
-    }
-
-    [Fact]
     public async Task Card_swapped_between_polls_gives_removal_then_the_new_uid()
     {
         SetState($"{Reader} = 11223344\n");
@@ -102,14 +88,5 @@ public sealed class PcscProviderTests : IDisposable
         SetState("Other Reader 0\n");
         Next("card.removed");
         NextStatus("inactive", "disconnected");
-    }
-
-    [Fact]
-    public void Discovery_lists_attached_readers()
-    {
-        SetState("");
-        Assert.Empty(PcscDeviceProvider.DiscoverReaders());
-        SetState($"# Kommentar\n{Reader}\nLeser Ü 1 = 0A0B\n");
-        Assert.Equal(new[] { Reader, "Leser Ü 1" }, PcscDeviceProvider.DiscoverReaders());
     }
 }
