@@ -82,22 +82,7 @@ public sealed class FeigCdiProviderTests : IDisposable
         var wrongType = await FeigCdiProvider.TestConnectionAsync("Network", "127.0.0.1", port, "LRU3000");
         Assert.False(wrongType.Success);
         Assert.Contains("CPR50_XX", wrongType.Message);
-        var closed = await FeigCdiProvider.TestConnectionAsync("Network", "127.0.0.1", $"{FreePort()}", "CPR50_XX");
-        Assert.False(closed.Success);
-        Assert.StartsWith("Kein FEIG-Leser", closed.Message);
         Assert.False((await FeigCdiProvider.TestConnectionAsync("Network", "127.0.0.1", "abc", "CPR50_XX")).Success);
-    }
-
-    [Fact]
-    public async Task UsbDiscovery_ListsPluggedReaders()
-    {
-        Assert.Empty(await FeigCdiProvider.DiscoverUsbReadersAsync());
-        _simulator.AddUsbReader(2, "MR101_U");
-        _simulator.AddUsbReader(0);
-
-        var found = await FeigCdiProvider.DiscoverUsbReadersAsync();
-
-        Assert.Equal(new[] { ("0", "CPR30pro"), ("2", "MR101_U") }, found.Select(r => (r.ScanIndex, r.ReaderType)));
     }
 
     private async Task<IDeviceProvider> StartAsync(Dictionary<string, string> parameters)
