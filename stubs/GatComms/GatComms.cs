@@ -1,5 +1,5 @@
 // Stand-in for the GAT.Comms SDK of the Gantner Direct.Connect access engine, which can't be had here.
-// It holds only the types and members that 003_obmeNex uses, written from those callers.
+// It holds only the types and members that 003_obmeNex and stubs/DirectConnectHost use, written from those callers.
 using System;
 using System.Collections.Generic;
 
@@ -19,27 +19,13 @@ namespace GAT.Comms.AccessEngine.Data
 
     public interface IAccessEngineAdapter
     {
-        Guid AdapterId { get; }
-        IAccessEngine AccessEngine { get; }
         IFunlineEventsSection FunlineEventSection { get; }
-        IAccessEventsSection AccessEventSection { get; }
-        INetWriterEventsSection NetWriterEventSection { get; }
         ICardReaderEventsSection CardReaderEventSection { get; }
-        IMobileEventsSection MobileEventsSection { get; }
-        IConfigurationEventsSection ConfigurationEventsSection { get; }
-        bool AllowsGeneralConfiguration { get; }
         bool AllowsTerminalConfiguration { get; }
-        string GeneralConfiguration { get; }
-        string GeneralConfigurationHelpText { get; }
         string TerminalConfiguration { get; }
-        string TerminalConfigurationHelpText { get; }
-        Dictionary<string, string> TerminalPrototypes { get; }
         AdapterResult Initialize(Guid uniqueId, IAccessEngine accessEngine);
         void Start();
         bool SupportsInterfaceVersion(Version interfaceVersion);
-        void CommunicationDebug(IDeviceInformation device, bool incoming, string data);
-        void ConnectionClosed(IDeviceInformation device);
-        AdapterResult UpdateGeneralConfiguration(string updatedConfiguration);
         AdapterResult UpdateTerminalConfiguration(string updatedConfiguration);
         IEnumerable<DeviceStateInformation> GetDeviceStates();
     }
@@ -115,17 +101,9 @@ namespace GAT.Comms.AccessEngine.Data
     {
         void CardDetectedNotification(IDeviceInformation sender, GAT.Comms.Devices.CardReadersHelper.CardDetectedEventArgs args);
         void CardLostNotification(IDeviceInformation sender);
-        void ConnectionLostNotification(IDeviceInformation sender);
-        void ConnectionRecoveredNotification(IDeviceInformation sender);
     }
 
-    public interface INetWriterEventsSection
-    {
-        void CardDetectedNotification(IDeviceInformation sender, GAT.Comms.Devices.G7.Helpers.GatWriter_Helpers.CardDetectedEventArgs args);
-        void CardLostNotification(IDeviceInformation sender);
-        void ConnectionLostNotification(IDeviceInformation sender);
-        void ConnectionReopenedNotification(IDeviceInformation sender);
-    }
+    public interface INetWriterEventsSection { }
 
     public interface IMobileEventsSection { }
     public interface IConfigurationEventsSection { }
