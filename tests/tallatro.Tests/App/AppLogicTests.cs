@@ -113,7 +113,7 @@ public class AppLogicTests
     }
 
     [Fact]
-    public async Task Event_listener_filters_by_eventType_reports_a_lost_connection_and_reconnects()
+    public async Task Event_listener_filters_by_eventType_reports_a_lost_connection_and_the_reconnect()
     {
         var pipe = PipePeer.UniqueName("tallatro-test-events");
         var messages = new ConcurrentQueue<ServiceEventMessage>();
@@ -132,6 +132,8 @@ public class AppLogicTests
         await ServeEventsAsync(pipe, second);
         PipePeer.WaitUntil(() => messages.Count == 2, "the event after reconnecting");
         Assert.Equal(second, messages.Last().RawJson);
+        // Reported again on reconnecting (pages refresh once the service is back) and on the second loss.
+        PipePeer.WaitUntil(() => Volatile.Read(ref disconnects) == 3, "the reports of the reconnect and the second loss");
     }
 
     // One listener connection: write the lines, then close as a stopping service does.

@@ -19,7 +19,8 @@ public sealed class ServiceEventMessage(string eventType, string rawJson)
 /// <summary>
 /// Client of the service's event pipe (one JSON object per line). Passes events whose eventType
 /// the filter accepts, reports a lost connection and reconnects until disposed. Callbacks run on
-/// a pool thread.
+/// a pool thread. onDisconnected runs again after each reconnect, so a page's refresh also runs
+/// once the service is back (events sent meanwhile were missed).
 /// </summary>
 public sealed class ServiceEventListener : IDisposable
 {
@@ -43,15 +44,20 @@ public sealed class ServiceEventListener : IDisposable
 
     private async Task RunAsync(CancellationToken token)
     {
+        var everConnected = false;
         while (!token.IsCancellationRequested)
         {
             var connected = false;
             try
             {
                 using var pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.In, PipeOptions.Asynchronous);
-                // Waits for the service as long as it takes; the token ends the wait.
-                await pipe.ConnectAsync(token);
+                // A bounded wait: while the service is down the attempt ends in a TimeoutException
+                // and the loop waits ReconnectDelay instead of retrying at once.
+                await pipe.ConnectAsync(1000, token);
                 connected = true;
+                if (everConnected)
+                    Invoke(() => _onDisconnected?.Invoke());
+                everConnected = true;
                 using var reader = new StreamReader(pipe, Encoding.UTF8);
                 while (await reader.ReadLineAsync(token) is { } line)
                     Handle(line);
