@@ -16,4 +16,6 @@ if (Get-Service -Name $name -ErrorAction SilentlyContinue) {
     New-Service -Name $name -BinaryPathName "`"$exe`"" -DisplayName 'tallatro-service' `
         -Description 'tallatro: Kartenleser und m1member' -StartupType Automatic | Out-Null
 }
+# ServiceStarter may have started the same exe as a plain process; it holds the pipes the service needs.
+Get-Process -Name $name -ErrorAction SilentlyContinue | Where-Object { $_.Path -eq $exe } | Stop-Process -Force
 Start-Service -Name $name
