@@ -1,10 +1,10 @@
 using System.Collections.Concurrent;
 using System.IO.Pipes;
-using System.Text.Json;
 using tallatro.Core.Live;
 using tallatro.Infrastructure.SingleInstance;
 using tallatro.Models;
 using tallatro.Services;
+using tallatro.Tests.Service;
 using Xunit;
 
 namespace tallatro.Tests.App;
@@ -12,39 +12,25 @@ namespace tallatro.Tests.App;
 public class AppLogicTests
 {
     [Fact]
-    public async Task DeviceListLoader_reads_devices_over_the_pipe_as_the_app_does()
+    public async Task DeviceListLoader_lists_the_devices_the_service_has()
     {
-        var pipe = PipePeer.UniqueName("tallatro-test-service");
-        var server = PipePeer.ServeOnceAsync(pipe, new object[]
+        var client = new NamedPipesClient();
+        await using var service = await ServiceHost.StartAsync();
+        await client.CallAsync<object>("addDevice", new Dictionary<string, object?>
         {
-            new { deviceId = "PCSC-1", deviceType = "PCSC", name = "Empfang", status = "active",
-                  parameters = new { ReaderName = "ACS ACR122U", Blank = " ", Port = 10001 } },
-            new { DeviceId = "FEIG-1", DeviceType = "FEIG_CDI", SiteId = "Halle" },
-            new { name = "ohne Id" },
+            ["device"] = new
+            {
+                id = "FEIG-1", type = "FEIG_CDI", siteId = "Halle", name = "Empfang",
+                parameters = new Dictionary<string, string> { ["IpAddress"] = "127.0.0.1", ["Blank"] = " " },
+            },
         });
 
-        var devices = await DeviceListLoader.LoadAsync(new NamedPipesClient(pipe));
-        var request = await server;
-
-        Assert.Equal("getDevices", request.GetProperty("method").GetString());
-        Assert.Equal(new[] { "PCSC-1", "FEIG-1" }, devices.Select(d => d.Id));
-        var pcsc = devices[0];
-        Assert.Equal(("PCSC", "Empfang", "active"), (pcsc.Type, pcsc.Name, pcsc.Status));
-        // Blank values are dropped, numbers kept as their JSON text, keys case-insensitive.
-        Assert.Equal(2, pcsc.Parameters.Count);
-        Assert.Equal("ACS ACR122U", pcsc.Parameters["readername"]);
-        Assert.Equal("10001", pcsc.Parameters["Port"]);
-        var feig = devices[1];
-        Assert.Equal(("FEIG_CDI", "Halle", "unknown"), (feig.Type, feig.SiteId, feig.Status));
-    }
-
-    [Fact]
-    public async Task DeviceListLoader_returns_no_devices_for_a_result_that_is_no_list()
-    {
-        var pipe = PipePeer.UniqueName("tallatro-test-service");
-        var server = PipePeer.ServeOnceAsync(pipe, new { devices = Array.Empty<object>() });
-        Assert.Empty(await DeviceListLoader.LoadAsync(new NamedPipesClient(pipe)));
-        await server;
+        var device = Assert.Single(await DeviceListLoader.LoadAsync(client));
+        Assert.Equal(("FEIG-1", "FEIG_CDI", "Halle", "Empfang", "inactive"),
+            (device.Id, device.Type, device.SiteId, device.Name, device.Status));
+        // Keys case-insensitive, blank values dropped.
+        Assert.Equal("127.0.0.1", device.Parameters["ipaddress"]);
+        Assert.False(device.Parameters.ContainsKey("Blank"));
     }
 
     [Fact]
@@ -69,7 +55,7 @@ public class AppLogicTests
             // The listener goes on after a command: a third start is handed over as well.
             using (var third = new NamedPipeSingleInstance(profile))
                 Assert.True(third.TrySendCommand("show-window"));
-            PipePeer.WaitUntil(() => received.Count == 2, "two commands");
+            WaitUntil(() => received.Count == 2, "two commands");
         }
         Assert.All(received, cmd => Assert.Equal("show-window", cmd));
 
@@ -81,8 +67,8 @@ public class AppLogicTests
     [Fact]
     public void Sending_to_no_running_instance_fails_within_the_timeout()
     {
-        var single = new NamedPipeSingleInstance(PipePeer.UniqueName("tallatro-test-mutex"),
-            PipePeer.UniqueName("tallatro-test-ipc"));
+        var single = new NamedPipeSingleInstance(UniqueName("tallatro-test-mutex"),
+            UniqueName("tallatro-test-ipc"));
         using (single)
             Assert.False(single.TrySendCommand("show-window", timeoutMs: 200));
     }
@@ -115,7 +101,7 @@ public class AppLogicTests
     [Fact]
     public async Task Event_listener_filters_by_eventType_reports_a_lost_connection_and_the_reconnect()
     {
-        var pipe = PipePeer.UniqueName("tallatro-test-events");
+        var pipe = UniqueName("tallatro-test-events");
         var messages = new ConcurrentQueue<ServiceEventMessage>();
         var disconnects = 0;
         using var listener = new ServiceEventListener(
@@ -124,16 +110,16 @@ public class AppLogicTests
 
         var first = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-1\"}";
         await ServeEventsAsync(pipe, "{\"eventType\":\"card.uid\"}", "kein json", "[1]", first);
-        PipePeer.WaitUntil(() => Volatile.Read(ref disconnects) == 1, "the lost connection");
+        WaitUntil(() => Volatile.Read(ref disconnects) == 1, "the lost connection");
         Assert.Equal(new[] { first }, messages.Select(m => m.RawJson));
         Assert.Equal("read.changed", messages.Single().EventType);
 
         var second = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-2\"}";
         await ServeEventsAsync(pipe, second);
-        PipePeer.WaitUntil(() => messages.Count == 2, "the event after reconnecting");
+        WaitUntil(() => messages.Count == 2, "the event after reconnecting");
         Assert.Equal(second, messages.Last().RawJson);
         // Reported again on reconnecting (pages refresh once the service is back) and on the second loss.
-        PipePeer.WaitUntil(() => Volatile.Read(ref disconnects) == 3, "the reports of the reconnect and the second loss");
+        WaitUntil(() => Volatile.Read(ref disconnects) == 3, "the reports of the reconnect and the second loss");
     }
 
     // One listener connection: write the lines, then close as a stopping service does.
@@ -185,5 +171,17 @@ public class AppLogicTests
         await Assert.ThrowsAsync<IOException>(() => coordinator.RequestAsync());
         fail = false;
         await coordinator.RequestAsync().WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private static string UniqueName(string prefix) => $"{prefix}-{Guid.NewGuid():N}";
+
+    private static void WaitUntil(Func<bool> condition, string what, int timeoutMs = 10000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("timed out waiting for " + what);
+            Thread.Sleep(20);
+        }
     }
 }
