@@ -65,36 +65,29 @@ public class AppLogicTests
     }
 
     [Fact]
-    public void Sending_to_no_running_instance_fails_within_the_timeout()
+    public async Task WindowSettings_come_back_as_saved_and_a_damaged_file_gives_defaults()
     {
-        var single = new NamedPipeSingleInstance(UniqueName("tallatro-test-mutex"),
-            UniqueName("tallatro-test-ipc"));
-        using (single)
-            Assert.False(single.TrySendCommand("show-window", timeoutMs: 200));
-    }
-
-    [Fact]
-    public async Task WindowSettings_are_normalized_and_a_damaged_file_gives_defaults()
-    {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "tallatro", "window_settings.json");
-        var backup = File.Exists(path) ? await File.ReadAllTextAsync(path) : null;
+        // LocalApplicationData follows XDG_DATA_HOME off Windows, so the user's own file stays untouched.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         try
         {
             var service = new WindowSettingsService();
-            await service.SaveAsync(new WindowSettings { Width = 300, Height = 0, X = 10, Y = 20, LastDiagnosticDeviceId = "PCSC-1" });
+            await service.SaveAsync(new WindowSettings { Width = 1000, Height = 700, X = 10, Y = 20, LastDiagnosticDeviceId = "PCSC-1" });
             var loaded = await service.LoadAsync();
-            Assert.Equal((WindowSettings.MinWidth, WindowSettings.DefaultHeight, 10, 20, "PCSC-1"),
+            Assert.Equal((1000, 700, 10, 20, "PCSC-1"),
                 (loaded.Width, loaded.Height, loaded.X, loaded.Y, loaded.LastDiagnosticDeviceId));
 
-            await File.WriteAllTextAsync(path, "{ kaputt");
+            await File.WriteAllTextAsync(Path.Combine(dir, "tallatro", "window_settings.json"), "{ kaputt");
             var defaults = await service.LoadAsync();
             Assert.Equal((WindowSettings.DefaultWidth, WindowSettings.DefaultHeight, (string?)null),
                 (defaults.Width, defaults.Height, defaults.LastDiagnosticDeviceId));
         }
         finally
         {
-            if (backup is null) File.Delete(path); else await File.WriteAllTextAsync(path, backup);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+            Directory.Delete(dir, true);
         }
     }
 

@@ -48,12 +48,12 @@ public sealed class NamedPipeSingleInstance : IDisposable
     }
 
     /// <summary>Sends one command to the first instance; false if none answered in time.</summary>
-    public bool TrySendCommand(string command, int timeoutMs = 3000)
+    public bool TrySendCommand(string command)
     {
         try
         {
             using var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out);
-            client.Connect(timeoutMs);
+            client.Connect(3000);
             using var writer = new StreamWriter(client);
             writer.WriteLine(command);
             writer.Flush();
