@@ -82,12 +82,8 @@ public sealed partial class MainWindow : Window
         {
             var settings = await _settingsService.LoadAsync();
             AppWindow.Resize(new SizeInt32(settings.Width, settings.Height));
-            // A position on a monitor that is gone would open the window out of sight.
-            if (settings.X is int x && settings.Y is int y
-                && DisplayArea.GetFromPoint(new PointInt32(x, y), DisplayAreaFallback.None) is not null)
+            if (settings.X is int x && settings.Y is int y)
                 AppWindow.Move(new PointInt32(x, y));
-            if (settings.IsMaximized && AppWindow.Presenter is OverlappedPresenter presenter)
-                presenter.Maximize();
         }
         catch (Exception ex)
         {
@@ -135,7 +131,7 @@ public sealed partial class MainWindow : Window
             Task.Run(async () =>
             {
                 var settings = await _settingsService.LoadAsync();
-                settings.IsMaximized = state == OverlappedPresenterState.Maximized;
+                // A maximized or minimized window's bounds are not its normal size and position.
                 if (state == OverlappedPresenterState.Restored)
                 {
                     settings.Width = size.Width;

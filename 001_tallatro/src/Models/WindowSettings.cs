@@ -16,7 +16,6 @@ public sealed class WindowSettings
     /// <summary>Null until the window was moved once; the system then places it.</summary>
     public int? X { get; set; }
     public int? Y { get; set; }
-    public bool IsMaximized { get; set; }
     public string? LastDiagnosticDeviceId { get; set; }
 
     /// <summary>

@@ -105,7 +105,6 @@ public class AppLogicTests
         await ServeEventsAsync(pipe, "{\"eventType\":\"card.uid\"}", "kein json", "[1]", first);
         WaitUntil(() => Volatile.Read(ref disconnects) == 1, "the lost connection");
         Assert.Equal(new[] { first }, messages.Select(m => m.RawJson));
-        Assert.Equal("read.changed", messages.Single().EventType);
 
         var second = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-2\"}";
         await ServeEventsAsync(pipe, second);

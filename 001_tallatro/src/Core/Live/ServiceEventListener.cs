@@ -10,9 +10,8 @@ using tallatro.Infrastructure.Logging;
 namespace tallatro.Core.Live;
 
 /// <summary>One event line from the service, as received.</summary>
-public sealed class ServiceEventMessage(string eventType, string rawJson)
+public sealed class ServiceEventMessage(string rawJson)
 {
-    public string EventType { get; } = eventType;
     public string RawJson { get; } = rawJson;
 }
 
@@ -103,7 +102,7 @@ public sealed class ServiceEventListener : IDisposable
         }
 
         if (eventType is not null && _shouldRefresh(eventType))
-            Invoke(() => _onRefresh(new ServiceEventMessage(eventType, line)));
+            Invoke(() => _onRefresh(new ServiceEventMessage(line)));
     }
 
     // A failing page callback must not end listening for the pages that come after it.
