@@ -2,6 +2,15 @@
 # folder. Started elevated by the app (TallaTroWindowsServiceManager.TryElevatedUninstall).
 param([switch]$RemoveProgramData)
 $ErrorActionPreference = 'Stop'
+# The window closes when the script ends; on an error it stays open until a key is pressed, so
+# the message the app points to can be read. ASCII only: Windows PowerShell reads a file without
+# BOM in the ANSI code page.
+trap {
+    Write-Host "Fehler: $_" -ForegroundColor Red
+    Write-Host 'Eine Taste druecken, um das Fenster zu schliessen.'
+    [void][Console]::ReadKey($true)
+    exit 1
+}
 
 $name = 'tallatro-service'
 if (Get-Service -Name $name -ErrorAction SilentlyContinue) {

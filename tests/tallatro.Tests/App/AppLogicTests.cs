@@ -92,7 +92,7 @@ public class AppLogicTests
     }
 
     [Fact]
-    public async Task Event_listener_filters_by_eventType_reports_a_lost_connection_and_the_reconnect()
+    public async Task Event_listener_filters_by_eventType_reports_the_late_first_connection_a_loss_and_the_reconnect()
     {
         var pipe = UniqueName("tallatro-test-events");
         var messages = new ConcurrentQueue<ServiceEventMessage>();
@@ -100,10 +100,13 @@ public class AppLogicTests
         using var listener = new ServiceEventListener(
             type => type == "read.changed", messages.Enqueue, () => Interlocked.Increment(ref disconnects), pipe);
         listener.Start();
+        // The service comes up after the listener's first attempt (1 s) failed.
+        await Task.Delay(1500);
 
         var first = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-1\"}";
         await ServeEventsAsync(pipe, "{\"eventType\":\"card.uid\"}", "kein json", "[1]", first);
-        WaitUntil(() => Volatile.Read(ref disconnects) == 1, "the lost connection");
+        // Reported on the late first connection (the page refreshes) and on its loss.
+        WaitUntil(() => Volatile.Read(ref disconnects) == 2, "the first connection and its loss");
         Assert.Equal(new[] { first }, messages.Select(m => m.RawJson));
 
         var second = "{\"eventType\":\"read.changed\",\"deviceId\":\"PCSC-2\"}";
@@ -111,7 +114,7 @@ public class AppLogicTests
         WaitUntil(() => messages.Count == 2, "the event after reconnecting");
         Assert.Equal(second, messages.Last().RawJson);
         // Reported again on reconnecting (pages refresh once the service is back) and on the second loss.
-        WaitUntil(() => Volatile.Read(ref disconnects) == 3, "the reports of the reconnect and the second loss");
+        WaitUntil(() => Volatile.Read(ref disconnects) == 4, "the reports of the reconnect and the second loss");
     }
 
     // One listener connection: write the lines, then close as a stopping service does.
@@ -163,6 +166,21 @@ public class AppLogicTests
         await Assert.ThrowsAsync<IOException>(() => coordinator.RequestAsync());
         fail = false;
         await coordinator.RequestAsync().WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Theory]
+    [InlineData("DevicesPage", typeof(DeviceConfig), "StatusGlyph StatusBrush StatusLabel StatusHint StatusHintVisibility TypeLabel")]
+    [InlineData("DashboardPage", typeof(DeviceConfig), "StatusGlyph StatusBrush StatusLabel StatusHint StatusHintVisibility")]
+    [InlineData("ReadsPage", typeof(ReadHistoryItem), "DeviceDisplay UidDisplay ReadAtDisplay ResultDisplay DurationDisplay")]
+    public void List_templates_bind_what_their_models_prepare(string page, Type model, string wanted)
+    {
+        // No binding is checked by the build: a misnamed path would leave a column silently empty.
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "tallatro.slnx"))) root = Path.GetDirectoryName(root)!;
+        var xaml = File.ReadAllText(Path.Combine(root, "001_tallatro", "src", "Views", page + ".xaml"));
+        var bound = System.Text.RegularExpressions.Regex.Matches(xaml, @"\{Binding (\w+)\}").Select(m => m.Groups[1].Value).ToHashSet();
+        Assert.Empty(bound.Where(path => model.GetProperty(path) is null));
+        Assert.Empty(wanted.Split(' ').Except(bound));
     }
 
     private static string UniqueName(string prefix) => $"{prefix}-{Guid.NewGuid():N}";

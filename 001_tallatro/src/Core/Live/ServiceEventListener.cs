@@ -18,8 +18,8 @@ public sealed class ServiceEventMessage(string rawJson)
 /// <summary>
 /// Client of the service's event pipe (one JSON object per line). Passes events whose eventType
 /// the filter accepts, reports a lost connection and reconnects until disposed. Callbacks run on
-/// a pool thread. onDisconnected runs again after each reconnect, so a page's refresh also runs
-/// once the service is back (events sent meanwhile were missed).
+/// a pool thread. onDisconnected runs again on each connection after a failed attempt or a loss,
+/// so a page's refresh also runs once the service is (back) up (events sent meanwhile were missed).
 /// </summary>
 public sealed class ServiceEventListener : IDisposable
 {
@@ -43,7 +43,7 @@ public sealed class ServiceEventListener : IDisposable
 
     private async Task RunAsync(CancellationToken token)
     {
-        var everConnected = false;
+        var missed = false;
         while (!token.IsCancellationRequested)
         {
             var connected = false;
@@ -54,9 +54,8 @@ public sealed class ServiceEventListener : IDisposable
                 // and the loop waits ReconnectDelay instead of retrying at once.
                 await pipe.ConnectAsync(1000, token);
                 connected = true;
-                if (everConnected)
+                if (missed)
                     Invoke(() => _onDisconnected?.Invoke());
-                everConnected = true;
                 using var reader = new StreamReader(pipe, Encoding.UTF8);
                 while (await reader.ReadLineAsync(token) is { } line)
                     Handle(line);
@@ -72,6 +71,7 @@ public sealed class ServiceEventListener : IDisposable
 
             if (token.IsCancellationRequested)
                 return;
+            missed = true;
             if (connected)
                 Invoke(() => _onDisconnected?.Invoke());
             try
