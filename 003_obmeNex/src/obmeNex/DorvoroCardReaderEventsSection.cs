@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using GAT.Comms.AccessEngine.Data;
 using GAT.Comms.Devices.CardReadersHelper;
 
@@ -10,29 +11,38 @@ namespace obmeNex
     internal sealed class DorvoroCardReaderEventsSection : ICardReaderEventsSection
     {
         /// <summary>
-        /// A single field is shared by every reader this instance serves, so a card seen on one
-        /// reader hides the same UID on another reader until a loss is reported.
+        /// The card lying on each reader, by the reader's unique id, so a card on one reader
+        /// neither hides nor republishes the card on another. The engine may call from several
+        /// threads, so the map is locked.
         /// </summary>
-        private string _lastDetectedCard;
+        private readonly Dictionary<string, string> _lastDetectedCards = new Dictionary<string, string>();
 
         public void CardDetectedNotification(IDeviceInformation sender, CardDetectedEventArgs args)
         {
             AdapterLog.Info("CardReader CardDetectedNotification received. uid=" + args.CardUniqueNumber + " device=" + GantnerAdapterEventPublisher.DescribeDevice(sender));
-            if (args.CardUniqueNumber == _lastDetectedCard)
+            string reader = GantnerAdapterEventPublisher.ReadDeviceUniqueId(sender);
+            lock (_lastDetectedCards)
             {
-                AdapterLog.Info("CardReader duplicate card ignored. uid=" + args.CardUniqueNumber);
-                return;
-            }
+                string lastDetectedCard;
+                if (_lastDetectedCards.TryGetValue(reader, out lastDetectedCard) && args.CardUniqueNumber == lastDetectedCard)
+                {
+                    AdapterLog.Info("CardReader duplicate card ignored. uid=" + args.CardUniqueNumber);
+                    return;
+                }
 
-            _lastDetectedCard = args.CardUniqueNumber;
+                _lastDetectedCards[reader] = args.CardUniqueNumber;
+            }
             GantnerAdapterEventPublisher.PublishCard(sender, args.CardUniqueNumber, "CardDetectedNotification");
         }
 
         public void CardLostNotification(IDeviceInformation sender)
         {
             AdapterLog.Info("CardReader CardLostNotification received. device=" + GantnerAdapterEventPublisher.DescribeDevice(sender));
-            // Clearing the field lets the same card be published again on its next detection.
-            _lastDetectedCard = string.Empty;
+            // Forgetting the reader's card lets the same card be published again on its next detection.
+            lock (_lastDetectedCards)
+            {
+                _lastDetectedCards.Remove(GantnerAdapterEventPublisher.ReadDeviceUniqueId(sender));
+            }
         }
 
         public void ConnectionLostNotification(IDeviceInformation sender)

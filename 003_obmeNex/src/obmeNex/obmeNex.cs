@@ -167,16 +167,20 @@ namespace obmeNex
         {
             AdapterLog.Info("Dispose called.");
             StopCommandServer();
-            if (_configReloadTimer != null)
+            // Under the watcher handler's lock, so a change arriving now creates no new timer.
+            lock (_deviceSync)
             {
-                _configReloadTimer.Dispose();
-                _configReloadTimer = null;
-            }
-            if (_configWatcher != null)
-            {
-                _configWatcher.EnableRaisingEvents = false;
-                _configWatcher.Dispose();
-                _configWatcher = null;
+                if (_configReloadTimer != null)
+                {
+                    _configReloadTimer.Dispose();
+                    _configReloadTimer = null;
+                }
+                if (_configWatcher != null)
+                {
+                    _configWatcher.EnableRaisingEvents = false;
+                    _configWatcher.Dispose();
+                    _configWatcher = null;
+                }
             }
             StopManagedDevices();
         }
@@ -572,11 +576,19 @@ namespace obmeNex
         private void ConfigWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             AdapterLog.Info("Config watcher change detected. changeType=" + e.ChangeType + " path=" + e.FullPath);
-            if (_configReloadTimer == null)
+            // Changes arrive on several threads; one timer is made, and none after Dispose.
+            lock (_deviceSync)
             {
-                _configReloadTimer = new Timer(_ => ReloadConfiguredDevices(), null, Timeout.Infinite, Timeout.Infinite);
+                if (_configWatcher == null)
+                {
+                    return;
+                }
+                if (_configReloadTimer == null)
+                {
+                    _configReloadTimer = new Timer(_ => ReloadConfiguredDevices(), null, Timeout.Infinite, Timeout.Infinite);
+                }
+                _configReloadTimer.Change(750, Timeout.Infinite);
             }
-            _configReloadTimer.Change(750, Timeout.Infinite);
         }
 
         private void ReloadConfiguredDevices()

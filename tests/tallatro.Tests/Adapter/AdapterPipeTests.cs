@@ -29,13 +29,15 @@ public class AdapterPipeTests
     public void A_writer_publishes_a_card_lying_on_it_once_until_it_is_removed()
     {
         using var listener = new AdapterEventsListener();
-        using var engine = AdapterHost.Start(new StringWriter(), AdapterHost.WriterDevice);
+        using var engine = AdapterHost.Start(new StringWriter(), AdapterHost.WriterDevice,
+            """{"id":"w2","type":"GANTNER_DIRECT_CONNECT","name":"Kasse","parameters":{"GantnerDeviceType":"GATWriter6000F","SerialNumber":"SN2"}}""");
 
-        foreach (var line in new[] { "card SN1 AA01", "card SN1 AA01", "remove SN1", "card SN1 AA01", "card SN1 BB02" })
+        // A second writer holding its own card neither republishes nor hides the first writer's card.
+        foreach (var line in new[] { "card SN1 AA01", "card SN2 CC03", "card SN1 AA01", "remove SN2", "card SN1 AA01", "remove SN1", "card SN1 AA01", "card SN1 BB02" })
             engine.Execute(line);
 
         AdapterHost.WaitFor(() => listener.Messages.Any(m => m.Contains("\"Uid\":\"BB02\"")));
-        Assert.Equal(["AA01", "AA01", "BB02"], listener.Messages.Select(m => JsonDocument.Parse(m).RootElement.GetProperty("Uid").GetString()));
+        Assert.Equal(["AA01", "CC03", "AA01", "BB02"], listener.Messages.Select(m => JsonDocument.Parse(m).RootElement.GetProperty("Uid").GetString()));
     }
 
     [Fact]
