@@ -278,13 +278,13 @@ public sealed class HeartbeatService : IDisposable
 
             lock (_lock)
             {
-                // The token endpoint answering again is enough to clear all error state and return
-                // to the five-minute period, even before the heartbeat itself is sent.
+                // The token endpoint answering again clears the connection errors and returns to
+                // the five-minute period, even before the heartbeat itself is sent. The token error
+                // count stays until a heartbeat succeeds, so a heartbeat that keeps answering 401
+                // still stops the service on the third rejection.
                 if (_tokenErrorCount > 0 || _connectionErrorCount > 0
                     || _isRetryingConnection)
                 {
-                    _tokenErrorCount = 0;
-                    _lastTokenErrorTime = null;
                     _connectionErrorCount = 0;
                     _lastConnectionErrorTime = null;
                     _isRetryingConnection = false;
