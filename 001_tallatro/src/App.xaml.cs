@@ -164,9 +164,9 @@ public partial class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataPr
         // exception is followed. One match anywhere in the chain makes the whole exception benign.
         for (var current = ex; current != null; current = current.InnerException)
         {
-            // Subclasses match too, so any IOException such as FileNotFoundException, and any
-            // TaskCanceledException, counts as service offline.
-            if (current is TimeoutException or IOException or OperationCanceledException or UnauthorizedAccessException)
+            // Subclasses match too, so any TaskCanceledException counts as service offline. File and
+            // access errors don't: the pipe clients map their own into the messages below.
+            if (current is TimeoutException or OperationCanceledException)
                 return true;
 
             var message = current.Message ?? "";

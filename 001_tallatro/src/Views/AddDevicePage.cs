@@ -334,7 +334,6 @@ public sealed partial class AddDevicePage : Page
         {
             DeviceIdTextBox.Text = device.Id;
         }
-        SuggestName(device.DisplayName);
         GantnerRemoteLocationTextBox.Text = device.IpAddress;
         GantnerSerialNumberTextBox.Text = device.SerialNumber;
         GantnerTcpPortTextBox.Text = device.ServerPort;
@@ -342,6 +341,9 @@ public sealed partial class AddDevicePage : Page
         {
             SelectComboByTag(GantnerDeviceTypeCombo, NormalizeGantnerDeviceType(device.DeviceType));
         }
+        // Suggested after the type, whose handler suggests the type's label, so the discovered
+        // device's name stays.
+        SuggestName(device.DisplayName);
 
         // If discovery reported no server port, the port for the selected device type fills the
         // empty field.
@@ -847,10 +849,11 @@ public sealed partial class AddDevicePage : Page
                         NameTextBox.Text = $"FEIG USB {scanIndex}";
                     }
 
-                    // The scanned device's type wins over the combo even when it is an empty
-                    // string, and an empty type then fails the check below.
-                    var usbReaderType = selectedUsbDevice?.ReaderType
-                        ?? SelectedTag(FeigUsbReaderTypeCombo);
+                    // The scanned device's type wins over the combo; a scanned device that reports
+                    // no type leaves the choice to the combo.
+                    var usbReaderType = string.IsNullOrWhiteSpace(selectedUsbDevice?.ReaderType)
+                        ? SelectedTag(FeigUsbReaderTypeCombo)
+                        : selectedUsbDevice.ReaderType;
                     if (string.IsNullOrWhiteSpace(usbReaderType))
                     {
                         ShowInfo(

@@ -23,6 +23,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
     private ServiceControllerStatus? _windowsServiceStatus;
     private string? _windowsServicePublishDir;
     private bool _windowsServiceInstallScriptOk;
+    private bool _windowsServiceActionRunning;
     private bool _pipeReachable;
 
     private ServiceStarter? _serviceStarter => App.CurrentApp?.ServiceStarter;
@@ -291,6 +292,9 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
         ShowWhen(WindowsServiceInstallButton, !installed && !string.IsNullOrEmpty(publishDir) && scriptResolved);
         ShowWhen(WindowsServiceStartButton, installed && starter != null && IsWindowsServiceStartAllowed(status, _pipeReachable));
         ShowWhen(WindowsServiceStopButton, starter != null && IsWindowsServiceStopAllowed(status, _pipeReachable));
+        // While a start or stop is polling, each refresh keeps both buttons disabled.
+        WindowsServiceStartButton.IsEnabled &= !_windowsServiceActionRunning;
+        WindowsServiceStopButton.IsEnabled &= !_windowsServiceActionRunning;
         // Uninstall appears only for a registered service whose pipe is silent, so a responding
         // service has to be stopped before it can be removed.
         ShowWhen(WindowsServiceUninstallButton, installed && !_pipeReachable);
@@ -452,6 +456,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
 
     private async void WindowsServiceStart_Click(object sender, RoutedEventArgs e)
     {
+        _windowsServiceActionRunning = true;
         if (WindowsServiceStartButton != null)
         {
             // The button is disabled right away so repeated clicks do not launch further UAC
@@ -503,6 +508,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
                 WindowsServiceStartButton.Content = "starten";
             }
 
+            _windowsServiceActionRunning = false;
             // Button visibility and enabled state are recalculated from the last polled status, on
             // every exit path including errors.
             UpdateWindowsServiceUi();
@@ -511,6 +517,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
 
     private async void WindowsServiceStop_Click(object sender, RoutedEventArgs e)
     {
+        _windowsServiceActionRunning = true;
         if (WindowsServiceStopButton != null)
         {
             // Start is disabled as well, so a start cannot be launched while a stop is still
@@ -567,6 +574,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
                 WindowsServiceStopButton.Content = "stoppen";
             }
 
+            _windowsServiceActionRunning = false;
             UpdateWindowsServiceUi();
         }
     }

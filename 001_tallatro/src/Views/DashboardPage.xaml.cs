@@ -58,8 +58,10 @@ public sealed partial class DashboardPage : Page, IRefreshOnWindowActivated
     {
         await _statusRefresh.RequestAsync();
         // The listener starts only after the first refresh completes, so events during the initial
-        // load do not trigger a parallel first refresh through the coordinator.
-        StartEventListener();
+        // load do not trigger a parallel first refresh through the coordinator; and only while the
+        // page is still loaded, since a listener started after Unloaded would never be stopped.
+        if (IsLoaded)
+            StartEventListener();
     }
 
     private void DashboardPage_Unloaded(object sender, RoutedEventArgs e)
@@ -192,7 +194,9 @@ public sealed partial class DashboardPage : Page, IRefreshOnWindowActivated
 
             SetIndicator(ServiceStatusIcon, ServiceStatusText, Tone.Success, "läuft");
 
-            if (!coupled)
+            if (config is null)
+                SetIndicator(ConnectStatusIcon, ConnectStatusText, null, "unbekannt");
+            else if (!coupled)
                 SetIndicator(ConnectStatusIcon, ConnectStatusText, Tone.Caution, "nicht gekoppelt");
             else if (online)
                 SetIndicator(ConnectStatusIcon, ConnectStatusText, Tone.Success, "verbunden");
@@ -342,6 +346,14 @@ public sealed partial class DashboardPage : Page, IRefreshOnWindowActivated
             ShowOverall(Tone.Caution, $"{offline.Count} Geräte nicht erreichbar",
                 "Die Hinweise je Gerät stehen in der Liste darunter.",
                 "Geräte öffnen", () => MainWindow.Current?.NavigateToSection("Devices"));
+            return;
+        }
+
+        // An unknown config says nothing about the connection, so it is not reported as ready.
+        if (!configKnown)
+        {
+            ShowOverall(Tone.Caution, "Kopplung nicht abrufbar",
+                "Der Zustand der Kopplung mit m1member konnte nicht ermittelt werden.", null, null);
             return;
         }
 

@@ -40,7 +40,9 @@ public sealed partial class DevicesPage : Page, IRefreshOnWindowActivated
         // Progress is shown only while nothing has been bound yet; later reloads update the list
         // silently.
         await RequestDevicesAsync(showProgress: DevicesList.ItemsSource == null);
-        StartEventListener();
+        // Unloaded may have run during the await; a listener started now would never be stopped.
+        if (IsLoaded)
+            StartEventListener();
     }
 
     private void DevicesPage_Unloaded(object sender, RoutedEventArgs e)

@@ -39,7 +39,9 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
         // Shows progress only on first load; returning to a page that already has items refreshes
         // quietly.
         await RequestReadsAsync(ReadsList.ItemsSource is null);
-        StartEventListener();
+        // Unloaded may have run during the awaits; a listener started now would never be stopped.
+        if (IsLoaded)
+            StartEventListener();
     }
 
     private void ReadsPage_Unloaded(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
@@ -160,8 +162,8 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
         catch (Exception ex)
         {
             // On failure the list and empty text are hidden so only the error bar shows; the
-            // signature is kept, so the next successful quiet load still compares against the last
-            // shown data.
+            // signature is cleared with them, so the next successful load shows its reads again.
+            _readListSignature = "";
             ReadsList.ItemsSource = null;
             ReadsEmptyText.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
             ShowInfo(InfoBarSeverity.Error, "Leseereignisse konnten nicht geladen werden", ex.Message);
@@ -250,7 +252,7 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
     }
 
     /// <summary>
-    /// Joins every displayed field per read, e.g. "7|dev1|04A1|…|ok|12;", so any change to a
+    /// Joins every displayed field per read, e.g. "7|dev1|Theke|04A1|…|ok|12;", so any change to a
     /// visible value or to order yields a different string.
     /// </summary>
     private static string BuildReadListSignature(IEnumerable<ReadHistoryItem> reads)
@@ -260,6 +262,7 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
         {
             value.Append(read.EventId).Append('|')
                  .Append(read.DeviceId).Append('|')
+                 .Append(read.DeviceName).Append('|')
                  .Append(read.Uid).Append('|')
                  .Append(read.ReadAtUtc).Append('|')
                  .Append(read.Result).Append('|')

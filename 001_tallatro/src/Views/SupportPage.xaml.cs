@@ -38,7 +38,9 @@ public sealed partial class SupportPage : Page, IRefreshOnWindowActivated
         // Stats are loaded before the listener starts, so the first display does not wait for a
         // queue event.
         await _statsRefresh.RequestAsync();
-        StartEventListener();
+        // Unloaded may have run during the await; a listener started now would never be stopped.
+        if (IsLoaded)
+            StartEventListener();
     }
 
     private void SupportPage_Unloaded(object sender, RoutedEventArgs e)

@@ -107,9 +107,9 @@ public sealed partial class TestPage : Page
             }
 
             var configDevices = config?.Devices ?? new List<DeviceConfig>();
-            // ToDictionary throws on a duplicate Id (case-sensitive). The outer catch then shows
-            // the "service not running" message even though the service answered.
-            var configById = configDevices.Where(d => !string.IsNullOrWhiteSpace(d.Id)).ToDictionary(d => d.Id!, d => d);
+            // Of two devices with the same Id (case-sensitive) the first is kept, so a duplicate
+            // does not fail the whole load.
+            var configById = configDevices.Where(d => !string.IsNullOrWhiteSpace(d.Id)).DistinctBy(d => d.Id).ToDictionary(d => d.Id!, d => d);
 
             var devices = new List<DeviceConfig>();
             try
@@ -179,7 +179,10 @@ public sealed partial class TestPage : Page
                 UpdateCapabilitiesForDevice(activeDevice);
                 CardStatusText.Text = BuildMonitoringStatusText(activeDevice);
                 ClearEventDebug();
-                StartNotificationListener(activeDevice);
+                // Left during the awaits, OnNavigatedFrom has run already and would never stop a
+                // listener started now.
+                if (IsLoaded)
+                    StartNotificationListener(activeDevice);
             }
 
             // This is subscribed only after the initial selection. Setting SelectedIndex in
