@@ -124,11 +124,11 @@ public sealed class DirectConnectEngine(TextWriter output) : IAccessEngine, ICar
     }
 
     // The adapter passes 0 and "" for a USB writer; the engine keeps them as its remote port and location.
-    public IDeviceInformation CreateCardReaderDevice(ManagedDeviceType deviceType, string clientName, int arg3, string serialNumber, bool autoScan, string arg6, int arg7)
+    public IDeviceInformation CreateCardReaderDevice(ManagedDeviceType deviceType, string clientName, int remotePort, string serialNumber, bool autoScan, string remoteLocation, int arg7)
     {
         return new SimulatedTerminal(deviceType, true)
         {
-            CardReaderDeviceExtension = new CardReaderDeviceExtension { SerialNumber = serialNumber, RemoteLocation = arg6, RemotePort = arg3 },
+            CardReaderDeviceExtension = new CardReaderDeviceExtension { SerialNumber = serialNumber, RemoteLocation = remoteLocation, RemotePort = remotePort },
             AutoScanEnabled = autoScan,
         };
     }

@@ -36,7 +36,7 @@ namespace GAT.Comms.AccessEngine.Data
         IFunlineCommandsSection FunlineCommandsSection { get; }
         INetWriterCommandsSection NetWriterCommandsSection { get; }
         IDeviceInformation CreateFunlineDevice(ManagedDeviceType deviceType, string clientName, string remoteLocation, int tcpPort, byte address, bool isOnline);
-        IDeviceInformation CreateCardReaderDevice(ManagedDeviceType deviceType, string clientName, int arg3, string serialNumber, bool autoScan, string arg6, int arg7);
+        IDeviceInformation CreateCardReaderDevice(ManagedDeviceType deviceType, string clientName, int remotePort, string serialNumber, bool autoScan, string remoteLocation, int arg7);
         bool AddManagedDevice(Guid adapterId, IDeviceInformation device, string name);
         void RemoveManagedDevice(IDeviceInformation device);
     }

@@ -28,9 +28,9 @@ public static class TallaTroWindowsServiceManager
         var root = AppContext.BaseDirectory;
         var candidates = new List<string>();
 
-        // The name says "IfDir", but this only deduplicates case-insensitively by full path;
-        // existence is checked later through the exe file.
-        void AddIfDir(string path)
+        // Only deduplicates case-insensitively by full path; existence is checked later through
+        // the exe file.
+        void AddCandidate(string path)
         {
             var full = Path.GetFullPath(path);
             if (candidates.Contains(full, StringComparer.OrdinalIgnoreCase))
@@ -38,8 +38,8 @@ public static class TallaTroWindowsServiceManager
             candidates.Add(full);
         }
 
-        AddIfDir(Path.Combine(root, "Service"));
-        AddIfDir(Path.Combine(root, "..", "Service"));
+        AddCandidate(Path.Combine(root, "Service"));
+        AddCandidate(Path.Combine(root, "..", "Service"));
 
         // Walks up to 8 parent levels to find development build outputs such as
         // Project/bin/Release/net10.0/win-x64/publish.
@@ -63,13 +63,13 @@ public static class TallaTroWindowsServiceManager
                         var publishParts = new List<string> { probe, projectFolder, "bin", configuration, "net10.0" };
                         publishParts.AddRange(middle);
                         publishParts.Add("publish");
-                        AddIfDir(Path.Combine(publishParts.ToArray()));
+                        AddCandidate(Path.Combine(publishParts.ToArray()));
 
                         if (middle.Length > 0)
                         {
                             var directParts = new List<string> { probe, projectFolder, "bin", configuration, "net10.0" };
                             directParts.AddRange(middle);
-                            AddIfDir(Path.Combine(directParts.ToArray()));
+                            AddCandidate(Path.Combine(directParts.ToArray()));
                         }
                     }
                 }

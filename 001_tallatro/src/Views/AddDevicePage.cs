@@ -743,14 +743,14 @@ public sealed partial class AddDevicePage : Page
 
             SetSaveState(isSaving: true);
             var device = Result;
-            var editing = _editingDevice?.Id;
-            if (!string.IsNullOrWhiteSpace(editing))
+            var editingDeviceId = _editingDevice?.Id;
+            if (!string.IsNullOrWhiteSpace(editingDeviceId))
             {
                 await _client.CallAsync<object?>(
                     "updateDevice",
                     new Dictionary<string, object?>
                     {
-                        ["deviceId"] = editing,
+                        ["deviceId"] = editingDeviceId,
                         ["device"] = device
                     });
             }
@@ -1291,11 +1291,11 @@ public sealed partial class AddDevicePage : Page
         foreach (var element in json.EnumerateArray())
         {
             // Entries may be plain strings or objects with "name". Blank names are skipped.
-            var text = element.ValueKind == JsonValueKind.String
+            var readerName = element.ValueKind == JsonValueKind.String
                 ? element.GetString() ?? ""
                 : ReadString(element, "name") ?? "";
 
-            if (string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(readerName))
             {
                 continue;
             }
@@ -1306,16 +1306,16 @@ public sealed partial class AddDevicePage : Page
             var ifdType = element.ValueKind == JsonValueKind.Object
                 ? ReadString(element, "ifdType") ?? ReadString(element, "model")
                 : null;
-            var knownDevice = KnownDevices.FindMatchingDevice(text, PcscType, vendorName, ifdType);
+            var knownDevice = KnownDevices.FindMatchingDevice(readerName, PcscType, vendorName, ifdType);
             var displayName = knownDevice?.DisplayName
                 ?? (!string.IsNullOrWhiteSpace(vendorName) && !string.IsNullOrWhiteSpace(ifdType)
                     ? $"{vendorName} {ifdType}"
-                    : System.Text.RegularExpressions.Regex.Replace(text.Trim(), @"\s+\d+$", ""));
+                    : System.Text.RegularExpressions.Regex.Replace(readerName.Trim(), @"\s+\d+$", ""));
 
             var id = ReadString(element, "id");
             if (string.IsNullOrWhiteSpace(id))
             {
-                id = $"PCSC-{CleanIdPart(text)}";
+                id = $"PCSC-{CleanIdPart(readerName)}";
             }
 
             yield return new DeviceInfo
@@ -1323,7 +1323,7 @@ public sealed partial class AddDevicePage : Page
                 Id = id,
                 Name = displayName,
                 Type = PcscType,
-                ReaderName = text,
+                ReaderName = readerName,
                 VendorName = vendorName,
                 IfdType = ifdType
             };

@@ -59,8 +59,8 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
 
         try
         {
-            var result = await _client.CallAsync<ServiceConfigView>("getConfig");
-            var devices = result?.Devices ?? [];
+            var config = await _client.CallAsync<ServiceConfigView>("getConfig");
+            var devices = config?.Devices ?? [];
             foreach (var device in devices)
             {
                 // Devices without a name are shown by their Id.
@@ -257,10 +257,10 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
     /// </summary>
     private static string BuildReadListSignature(IEnumerable<ReadHistoryItem> reads)
     {
-        var value = new StringBuilder();
+        var signature = new StringBuilder();
         foreach (var read in reads)
         {
-            value.Append(read.EventId).Append('|')
+            signature.Append(read.EventId).Append('|')
                  .Append(read.DeviceId).Append('|')
                  .Append(read.DeviceName).Append('|')
                  .Append(read.Uid).Append('|')
@@ -269,6 +269,6 @@ public sealed partial class ReadsPage : Page, IRefreshOnWindowActivated
                  .Append(read.DurationMs).Append(';');
         }
 
-        return value.ToString();
+        return signature.ToString();
     }
 }

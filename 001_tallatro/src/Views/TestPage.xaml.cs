@@ -140,14 +140,14 @@ public sealed partial class TestPage : Page
                             // A known device keeps its config object, so its config parameters
                             // stay and service values overwrite them key by key. Status and reason
                             // are always replaced, even with null.
-                            if (configById.TryGetValue(id!, out var config0))
+                            if (configById.TryGetValue(id!, out var configDevice))
                             {
-                                config0.Name = name ?? config0.Name;
-                                config0.Status = status ?? "unknown";
-                                config0.StatusReasonCode = statusCode;
-                                config0.StatusReason = statusReason;
-                                MergeServiceParameters(config0, item);
-                                devices.Add(config0);
+                                configDevice.Name = name ?? configDevice.Name;
+                                configDevice.Status = status ?? "unknown";
+                                configDevice.StatusReasonCode = statusCode;
+                                configDevice.StatusReason = statusReason;
+                                MergeServiceParameters(configDevice, item);
+                                devices.Add(configDevice);
                             }
                             else
                             {

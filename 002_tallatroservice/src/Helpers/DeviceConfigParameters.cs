@@ -8,14 +8,14 @@ public static class DeviceConfigParameters
     /// </summary>
     public static bool TryGetNetworkIp(IReadOnlyDictionary<string, string> parameters, out string ip)
     {
-        if (parameters.TryGetValue("Ip", out var a) && !string.IsNullOrWhiteSpace(a))
+        if (parameters.TryGetValue("Ip", out var ipValue) && !string.IsNullOrWhiteSpace(ipValue))
         {
-            ip = a.Trim();
+            ip = ipValue.Trim();
             return true;
         }
-        if (parameters.TryGetValue("IpAddress", out var b) && !string.IsNullOrWhiteSpace(b))
+        if (parameters.TryGetValue("IpAddress", out var ipAddressValue) && !string.IsNullOrWhiteSpace(ipAddressValue))
         {
-            ip = b.Trim();
+            ip = ipAddressValue.Trim();
             return true;
         }
         ip = "";

@@ -106,8 +106,8 @@ namespace DemoAdapter {
         public BalancesRequestGATSTX70Result GATSTX70BalancesRequestRequest(IDeviceInformation sender, BalancesRequestGATSTX70EventArgs args) {
             BalancesRequestGATSTX70Result result = new BalancesRequestGATSTX70Result();
             // Fixed demo values; the order of the entries is the order the reader receives them.
-            var balances2= new string[2] { "0.0" , "80" };
-            result.Balances = balances2;
+            var balances= new string[2] { "0.0" , "80" };
+            result.Balances = balances;
             result.State = BalancesStates.Found;
             return result;
         }
