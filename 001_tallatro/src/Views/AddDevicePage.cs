@@ -444,13 +444,13 @@ public sealed partial class AddDevicePage : Page
                         ["device"] = Result
                     });
                 _savedSignature = signature;
-                ShowSaveStatus("gespeichert", "\uE73E", Helpers.StatusBrushes.Success);
+                ShowSaveStatus("gespeichert", Helpers.DeviceStatusPresenter.ReadyGlyph, Helpers.StatusBrushes.Success);
             }
             while (_autoSavePending);
         }
         catch (Exception exception)
         {
-            ShowSaveStatus("nicht gespeichert", "\uE7BA", Helpers.StatusBrushes.Caution);
+            ShowSaveStatus("nicht gespeichert", Helpers.DeviceStatusPresenter.WarningGlyph, Helpers.StatusBrushes.Caution);
             ShowInfo(Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error, "Änderung nicht gespeichert", exception.Message);
         }
         finally

@@ -280,7 +280,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
         // no entry at all. A service process reachable over the pipe counts as healthy even when
         // it is not registered with the SCM.
         var ok = _pipeReachable && (!status.HasValue || status.Value == ServiceControllerStatus.Running);
-        WindowsServiceStatusIcon.Glyph = ok ? "\uE73E" : "\uE7BA";
+        WindowsServiceStatusIcon.Glyph = ok ? DeviceStatusPresenter.ReadyGlyph : DeviceStatusPresenter.WarningGlyph;
         WindowsServiceStatusIcon.Foreground = ok ? StatusBrushes.Success : StatusBrushes.Caution;
 
         var installed = status.HasValue;
@@ -608,19 +608,19 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
             if (isRegistered)
             {
                 CouplingStatusText.Text = "gekoppelt und verbunden";
-                CouplingStatusIcon.Glyph = "\uE73E";
+                CouplingStatusIcon.Glyph = DeviceStatusPresenter.ReadyGlyph;
                 CouplingStatusIcon.Foreground = StatusBrushes.Success;
             }
             else if (_hasM1MemberCredentials)
             {
                 CouplingStatusText.Text = $"gekoppelt, aber {FormatConnectionSummary()}";
-                CouplingStatusIcon.Glyph = "\uE7BA";
+                CouplingStatusIcon.Glyph = DeviceStatusPresenter.WarningGlyph;
                 CouplingStatusIcon.Foreground = StatusBrushes.Caution;
             }
             else
             {
                 CouplingStatusText.Text = "nicht gekoppelt";
-                CouplingStatusIcon.Glyph = "\uE7BA";
+                CouplingStatusIcon.Glyph = DeviceStatusPresenter.WarningGlyph;
                 CouplingStatusIcon.Foreground = StatusBrushes.Caution;
             }
         }

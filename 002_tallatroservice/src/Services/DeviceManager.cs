@@ -42,7 +42,7 @@ public sealed class DeviceManager : IDisposable
     {
         switch (device.Type)
         {
-            case "PCSC":
+            case PcscDeviceProvider.Type:
                 return new PcscDeviceProvider(_logger);
             case "FEIG_CDI":
                 return new FeigCdiProvider(_logger);
