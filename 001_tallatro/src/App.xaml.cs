@@ -250,7 +250,7 @@ public partial class App : Application, Microsoft.UI.Xaml.Markup.IXamlMetadataPr
             }
         });
 
-        m_window = new tallatro.MainWindow();
+        m_window = new MainWindow();
         // Sized before Activate so the window first appears at its final size.
         await ((MainWindow)m_window).InitializeWindowSizeAsync();
         m_window.Activate();

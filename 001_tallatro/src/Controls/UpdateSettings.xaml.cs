@@ -126,19 +126,19 @@ public sealed partial class UpdateSettings : UserControl
         }
     }
 
-    async void RetrySaveClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    async void RetrySaveClicked(object sender, RoutedEventArgs e)
     {
         await SaveChangedPolicyAsync();
     }
 
-    async void CheckClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    async void CheckClicked(object sender, RoutedEventArgs e)
     {
         // Unsaved or failed policy changes block the action; the service acts only after the shown
         // policy is stored.
         if (await SaveChangedPolicyAsync()) await Action("check");
     }
 
-    async void InstallClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    async void InstallClicked(object sender, RoutedEventArgs e)
     {
         var dialog = new ContentDialog
         {

@@ -9,7 +9,7 @@ namespace tallatro.Models;
 public sealed class ReadHistoryResponse
 {
     [JsonPropertyName("reads")]
-    public System.Collections.Generic.List<ReadHistoryItem> Reads { get; set; } = new();
+    public List<ReadHistoryItem> Reads { get; set; } = new();
 }
 
 /// <summary>

@@ -80,12 +80,12 @@ public sealed class NamedPipesClient : IDisposable
             {
                 throw new Exception("Hintergrunddienst nicht erreichbar (Timeout). Der Windows-Dienst läuft möglicherweise, aber die lokale Verbindung ist noch nicht bereit. Dienst neu starten oder Setup erneut ausführen.");
             }
-            catch (System.IO.IOException ex) when (ex.Message.Contains("No process", StringComparison.OrdinalIgnoreCase)
+            catch (IOException ex) when (ex.Message.Contains("No process", StringComparison.OrdinalIgnoreCase)
                 || ex.Message.Contains("not found", StringComparison.OrdinalIgnoreCase))
             {
                 throw new Exception("Hintergrunddienst ist nicht gestartet. Unter Einstellungen „Start“ wählen.");
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 throw new Exception($"Verbindungsfehler zum Service: {ex.Message}");
             }

@@ -160,7 +160,7 @@ public sealed partial class AddDevicePage : Page
         _cancellationTokenSource.Cancel();
     }
 
-    private void DeviceTypeCombo_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void DeviceTypeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (DeviceTypeCombo.SelectedItem is not ComboBoxItem selectedItem)
         {
@@ -278,7 +278,7 @@ public sealed partial class AddDevicePage : Page
     /// Switching transport resets the UID format to the transport default (USB is LsbFirst, network
     /// is MsbFirst), unless stored values are being applied.
     /// </summary>
-    private void FeigTransportCombo_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void FeigTransportCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!_isApplyingDevice)
         {
@@ -288,7 +288,7 @@ public sealed partial class AddDevicePage : Page
         RequestAutoSave();
     }
 
-    private void DeviceCombo_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void DeviceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (DeviceCombo.SelectedItem is DeviceInfo device)
         {
@@ -301,7 +301,7 @@ public sealed partial class AddDevicePage : Page
     /// Picking a scanned USB reader copies its scan index and reader type. The name becomes "FEIG
     /// &lt;type&gt;", or the display name when the type is unknown.
     /// </summary>
-    private void FeigUsbDeviceCombo_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void FeigUsbDeviceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_isApplyingDevice)
         {
@@ -317,7 +317,7 @@ public sealed partial class AddDevicePage : Page
         }
     }
 
-    private void GantnerDeviceCombo_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void GantnerDeviceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_isApplyingDevice)
         {
@@ -353,7 +353,7 @@ public sealed partial class AddDevicePage : Page
         }
     }
 
-    private void GantnerDeviceTypeCombo_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void GantnerDeviceTypeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // The combo can fire while another type is active, for example during construction.
         // Defaults only apply to Gantner.
@@ -370,22 +370,22 @@ public sealed partial class AddDevicePage : Page
         RequestAutoSave();
     }
 
-    private void AnyTextBox_TextChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
+    private void AnyTextBox_TextChanged(object sender, TextChangedEventArgs e)
         => DeviceInfoBar.IsOpen = false;
 
-    private void AnyComboBox_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void AnyComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         DeviceInfoBar.IsOpen = false;
         RequestAutoSave();
     }
 
-    private void AnyCheckBox_Changed(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void AnyCheckBox_Changed(object sender, RoutedEventArgs e)
     {
         DeviceInfoBar.IsOpen = false;
         RequestAutoSave();
     }
 
-    private void AnyField_LostFocus(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void AnyField_LostFocus(object sender, RoutedEventArgs e)
         => RequestAutoSave();
 
     /// <summary>
@@ -451,7 +451,7 @@ public sealed partial class AddDevicePage : Page
         catch (Exception exception)
         {
             ShowSaveStatus("nicht gespeichert", Helpers.DeviceStatusPresenter.WarningGlyph, Helpers.StatusBrushes.Caution);
-            ShowInfo(Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error, "Änderung nicht gespeichert", exception.Message);
+            ShowInfo(InfoBarSeverity.Error, "Änderung nicht gespeichert", exception.Message);
         }
         finally
         {
@@ -502,7 +502,7 @@ public sealed partial class AddDevicePage : Page
         SaveStatusPanel.Opacity = 1;
     }
 
-    private async void RefreshButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
         if (_selectedDeviceType == PcscType)
         {
@@ -510,16 +510,16 @@ public sealed partial class AddDevicePage : Page
         }
     }
 
-    private async void ScanFeigUsbButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void ScanFeigUsbButton_Click(object sender, RoutedEventArgs e)
         => await ScanFeigUsbDevicesAsync();
 
-    private async void TestFeigConnectionButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void TestFeigConnectionButton_Click(object sender, RoutedEventArgs e)
         => await TestFeigConnectionAsync();
 
-    private void BackButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void BackButton_Click(object sender, RoutedEventArgs e)
         => NavigateBack();
 
-    private async void SaveButton_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void SaveButton_Click(object sender, RoutedEventArgs e)
         => await SaveDeviceAsync();
 
     /// <summary>
@@ -598,7 +598,7 @@ public sealed partial class AddDevicePage : Page
         catch (Exception exception)
         {
             ShowInfo(
-                Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error,
+                InfoBarSeverity.Error,
                 "USB-Kartenleser nicht gefunden",
                 exception.Message);
         }
@@ -638,7 +638,7 @@ public sealed partial class AddDevicePage : Page
         catch (Exception exception)
         {
             ShowInfo(
-                Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error,
+                InfoBarSeverity.Error,
                 "FEIG-USB-Scan fehlgeschlagen",
                 exception.Message);
         }
@@ -660,7 +660,7 @@ public sealed partial class AddDevicePage : Page
         if (string.IsNullOrWhiteSpace(ipAddress))
         {
             ShowInfo(
-                Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                InfoBarSeverity.Warning,
                 "IP-Adresse fehlt",
                 "Bitte geben Sie die FEIG-IP-Adresse ein.");
             return;
@@ -674,7 +674,7 @@ public sealed partial class AddDevicePage : Page
             if (string.IsNullOrWhiteSpace(readerType))
             {
                 ShowInfo(
-                    Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                    InfoBarSeverity.Warning,
                     "Lesertyp fehlt",
                     "Bitte wählen Sie den FEIG-Lesertyp aus.");
                 return;
@@ -700,8 +700,8 @@ public sealed partial class AddDevicePage : Page
                     : "FEIG-Leser nicht erreichbar.");
             ShowInfo(
                 success
-                    ? Microsoft.UI.Xaml.Controls.InfoBarSeverity.Success
-                    : Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                    ? InfoBarSeverity.Success
+                    : InfoBarSeverity.Warning,
                 success ? "Verbindung erfolgreich" : "Verbindung fehlgeschlagen",
                 message);
             if (success)
@@ -716,7 +716,7 @@ public sealed partial class AddDevicePage : Page
         catch (Exception exception)
         {
             ShowInfo(
-                Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error,
+                InfoBarSeverity.Error,
                 "FEIG-Verbindung fehlgeschlagen",
                 exception.Message);
         }
@@ -769,7 +769,7 @@ public sealed partial class AddDevicePage : Page
         catch (Exception exception)
         {
             ShowInfo(
-                Microsoft.UI.Xaml.Controls.InfoBarSeverity.Error,
+                InfoBarSeverity.Error,
                 "Gerät nicht gespeichert",
                 exception.Message);
         }
@@ -801,7 +801,7 @@ public sealed partial class AddDevicePage : Page
                     string.IsNullOrWhiteSpace(selectedPcscDevice.ReaderName))
                 {
                     ShowInfo(
-                        Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                        InfoBarSeverity.Warning,
                         "Kartenleser fehlt",
                         "Bitte einen gefundenen USB-Kartenleser auswählen.");
                     return false;
@@ -810,7 +810,7 @@ public sealed partial class AddDevicePage : Page
                 if (string.IsNullOrWhiteSpace(deviceId))
                 {
                     ShowInfo(
-                        Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                        InfoBarSeverity.Warning,
                         "Geräte-ID fehlt",
                         "Bitte wählen Sie ein Gerät aus oder tragen Sie eine Geräte-ID ein.");
                     return false;
@@ -836,7 +836,7 @@ public sealed partial class AddDevicePage : Page
                         out var scanIndex))
                     {
                         ShowInfo(
-                            Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                            InfoBarSeverity.Warning,
                             "USB-Geräte-ID ungültig",
                             "Bitte geben Sie eine gültige FEIG-USB-Geräte-ID ein.");
                         return false;
@@ -857,7 +857,7 @@ public sealed partial class AddDevicePage : Page
                     if (string.IsNullOrWhiteSpace(usbReaderType))
                     {
                         ShowInfo(
-                            Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                            InfoBarSeverity.Warning,
                             "Lesertyp fehlt",
                             "Bitte wählen Sie den FEIG-USB-Lesertyp aus.");
                         return false;
@@ -873,7 +873,7 @@ public sealed partial class AddDevicePage : Page
                     if (string.IsNullOrWhiteSpace(ipAddress))
                     {
                         ShowInfo(
-                            Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                            InfoBarSeverity.Warning,
                             "IP-Adresse fehlt",
                             "Bitte geben Sie die FEIG-IP-Adresse ein.");
                         return false;
@@ -888,7 +888,7 @@ public sealed partial class AddDevicePage : Page
                     if (string.IsNullOrWhiteSpace(readerType))
                     {
                         ShowInfo(
-                            Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                            InfoBarSeverity.Warning,
                             "Lesertyp fehlt",
                             "Bitte wählen Sie den FEIG-Lesertyp aus.");
                         return false;
@@ -911,7 +911,7 @@ public sealed partial class AddDevicePage : Page
                 if (requiresRemoteLocation && string.IsNullOrWhiteSpace(remoteLocation))
                 {
                     ShowInfo(
-                        Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning,
+                        InfoBarSeverity.Warning,
                         "Geräteadresse fehlt",
                         "Bitte geben Sie die IP-Adresse des Gantner-Geräts ein.");
                     return false;
@@ -1249,7 +1249,7 @@ public sealed partial class AddDevicePage : Page
         });
     }
 
-    private void ShowInfo(Microsoft.UI.Xaml.Controls.InfoBarSeverity severity, string title, string message)
+    private void ShowInfo(InfoBarSeverity severity, string title, string message)
     {
         // When suppressed, validation warnings are dropped. This is used while taking the baseline
         // signature.

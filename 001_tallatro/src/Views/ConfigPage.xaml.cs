@@ -142,7 +142,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
 
         try
         {
-            await _namedPipesClient.CallAsync<object>("setRfidSettings", new System.Collections.Generic.Dictionary<string, object>
+            await _namedPipesClient.CallAsync<object>("setRfidSettings", new Dictionary<string, object>
             {
                 ["uidDebounceSeconds"] = normalized
             });
@@ -178,7 +178,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
             clientName = $"tallatro-{Environment.MachineName}";
         }
 
-        var payload = new System.Collections.Generic.Dictionary<string, object?>
+        var payload = new Dictionary<string, object?>
         {
             ["enabled"] = DirectConnectEnabledCheckBox.IsChecked == true,
             ["host"] = host,
@@ -714,7 +714,7 @@ public sealed partial class ConfigPage : Page, IRefreshOnWindowActivated
             SetRegistering(true);
             ShowInfo(InfoBarSeverity.Informational, "Kopplung", "Registrierungscode und Verbindung werden geprüft …");
 
-            var payload = new System.Collections.Generic.Dictionary<string, object>
+            var payload = new Dictionary<string, object>
             {
                 { "registrationCode", registrationCode.Trim() }
             };

@@ -48,7 +48,7 @@ public sealed partial class SupportPage : Page, IRefreshOnWindowActivated
         StopEventListener();
     }
 
-    private async System.Threading.Tasks.Task LoadQueueStatsAsync()
+    private async Task LoadQueueStatsAsync()
     {
         try
         {
@@ -76,7 +76,7 @@ public sealed partial class SupportPage : Page, IRefreshOnWindowActivated
         finally { SetLoading(false); }
     }
 
-    public System.Threading.Tasks.Task RefreshAfterWindowActivatedAsync() => _statsRefresh.RequestAsync();
+    public Task RefreshAfterWindowActivatedAsync() => _statsRefresh.RequestAsync();
 
     private void StartEventListener()
     {
@@ -121,7 +121,7 @@ public sealed partial class SupportPage : Page, IRefreshOnWindowActivated
             SetLoading(true);
             // The package is built on a worker thread so file copying and zipping do not block the
             // UI; the loading ring is cleared in finally on both success and failure.
-            var zip = await System.Threading.Tasks.Task.Run(CreateSupportPackage);
+            var zip = await Task.Run(CreateSupportPackage);
             ShowInfo(InfoBarSeverity.Success, "Support-Paket gespeichert", zip);
             // Explorer is opened with the new zip selected; a failure here is reported in the info
             // bar like an export failure, even though the zip exists.

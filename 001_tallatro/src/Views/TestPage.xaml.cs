@@ -751,7 +751,7 @@ public sealed partial class TestPage : Page
             var eventType = root.TryGetProperty("eventType", out var et) ? et.GetString() : null;
             // When payload is missing or not an object, default(JsonElement) has ValueKind
             // Undefined, so the card.uid check below fails without throwing.
-            var payload = root.TryGetProperty("payload", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Object
+            var payload = root.TryGetProperty("payload", out var p) && p.ValueKind == JsonValueKind.Object
                 ? p
                 : default;
             var eventDeviceId = root.TryGetProperty("deviceId", out var d) ? d.GetString() : null;
@@ -762,9 +762,9 @@ public sealed partial class TestPage : Page
 
             // UID wird für jedes Gerät angezeigt, unabhängig von der Auswahl
             if (string.Equals(eventType, "card.uid", StringComparison.Ordinal) &&
-                payload.ValueKind == System.Text.Json.JsonValueKind.Object &&
+                payload.ValueKind == JsonValueKind.Object &&
                 payload.TryGetProperty("uid", out var uidEl) &&
-                uidEl.ValueKind == System.Text.Json.JsonValueKind.String)
+                uidEl.ValueKind == JsonValueKind.String)
             {
                 var uid = uidEl.GetString();
 
@@ -810,7 +810,7 @@ public sealed partial class TestPage : Page
             return null;
         }
 
-        return value.ValueKind == System.Text.Json.JsonValueKind.String
+        return value.ValueKind == JsonValueKind.String
             ? value.GetString()
             : value.ToString();
     }

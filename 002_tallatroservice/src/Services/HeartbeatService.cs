@@ -27,7 +27,7 @@ public sealed class HeartbeatService : IDisposable
     private bool _isRetryingConnection;
     private ServiceConfig _config;
     private readonly ConcurrentDictionary<string, IDeviceProvider> _providers;
-    private readonly System.Net.Http.HttpClient _httpClient = new();
+    private readonly HttpClient _httpClient = new();
     private readonly object _lock = new();
 
     private const int HeartbeatIntervalMinutes = 5;

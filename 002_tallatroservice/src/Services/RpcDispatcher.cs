@@ -252,7 +252,7 @@ public sealed class RpcDispatcher
         }
         catch (Exception ex)
         {
-            return new { success = false, error = (string?)$"Der Befehl ist fehlgeschlagen: {ex.Message}" };
+            return new { success = false, error = $"Der Befehl ist fehlgeschlagen: {ex.Message}" };
         }
     }
 
