@@ -177,7 +177,7 @@ public class AppLogicTests
         // No binding is checked by the build: a misnamed path would leave a column silently empty.
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "tallatro.slnx"))) root = Path.GetDirectoryName(root)!;
-        var xaml = File.ReadAllText(Path.Combine(root, "001_tallatro", "src", "Views", page + ".xaml"));
+        var xaml = File.ReadAllText(Path.Combine(root, "tallatro", "src", "Views", page + ".xaml"));
         var bound = System.Text.RegularExpressions.Regex.Matches(xaml, @"\{Binding (\w+)\}").Select(m => m.Groups[1].Value).ToHashSet();
         Assert.Empty(bound.Where(path => model.GetProperty(path) is null));
         Assert.Empty(wanted.Split(' ').Except(bound));
