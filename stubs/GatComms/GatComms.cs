@@ -1,5 +1,5 @@
 // Stand-in for the GAT.Comms SDK of the Gantner Direct.Connect access engine, which can't be had here.
-// It holds only the types and members that 003_obmeNex and stubs/DirectConnectHost use, written from those callers.
+// It holds only the types and members that the obmeNex adapter and stubs/DirectConnectHost use, written from those callers.
 using System;
 using System.Collections.Generic;
 
